@@ -1,0 +1,1 @@
+namespace WorldCataclysms.Core { public enum EventPhase{Idle,Warning,Active} }

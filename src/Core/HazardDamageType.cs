@@ -1,0 +1,1 @@
+namespace WorldCataclysms.Core { internal enum HazardDamageType{Lightning,Poison,Fire,Blunt,Frost,Spirit} }

@@ -1,0 +1,1 @@
+namespace WorldCataclysms.Events { public enum WorldEventType{Thunderstorm,ToxicFog,MagicalAurora,MeteorShower,Tsunami,Hurricane,Blizzard,DustStorm} }

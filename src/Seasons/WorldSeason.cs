@@ -1,0 +1,1 @@
+namespace WorldCataclysms.Seasons { public enum WorldSeason{Unknown,Spring,Summer,Fall,Winter} }
