@@ -53,7 +53,7 @@ namespace WorldCataclysms.Core
         /// for. A query with a different player or type refills the cache immediately, whatever the
         /// expiry.
         /// </summary>
-        private static WorldEventType s_cachedEventType = WorldEventType.None;
+        private static WorldEventType s_cachedEventType = (WorldEventType)(-1);
         /// <summary>
         /// True only when the event's own apex torch is equipped and usable.
         /// </summary>
@@ -519,7 +519,7 @@ namespace WorldCataclysms.Core
         {
             if (player == null) return false;
             WorldEventManager mgr = WorldEventManager.Instance;
-            RefreshCacheIfNeeded(mgr != null ? mgr.EventType : WorldEventType.None, player);
+            RefreshCacheIfNeeded(mgr != null ? mgr.EventType : (WorldEventType)(-1), player);
             return s_cachedHasWisp;
         }
 

@@ -345,9 +345,9 @@ namespace WorldCataclysms.Core {
       if (player == null) return false;
       if (player.InInterior()) return true;
       bool roofed = player.InShelter() || StrikeDamage.HasRoof(player);
-      return ProtectionRules.Sheltered(outdoors: false, insideRoofedBuilding: roofed,
+      return ProtectionRules.Sheltered(interior: false, covered: roofed,
           nearFire: type == WorldEventType.Blizzard && roofed && StrikeDamage.IsNearFire(player),
-          insulatedEvent: type == WorldEventType.Blizzard);
+          blizzard: type == WorldEventType.Blizzard);
     }
 
     /// <summary>

@@ -265,7 +265,7 @@ internal static class StrikeDamage
                 return;
             float vitaScale = ProtectionRules.PartialFactor(CataclysmItems.HasWispProtection(player), apexProtected);
             float impactIntensity = CataclysmDayScaling.GetDayIntensity();
-            damage = EventBalanceRules.Impact(ev != null ? ev.EventType : WorldEventType.None, damage, player.GetMaxHealth(), impactIntensity, vitaScale);
+            damage = EventBalanceRules.Impact(ev != null ? ev.EventType : (WorldEventType)(-1), damage, player.GetMaxHealth(), impactIntensity, vitaScale);
             // A partial protection factor below 1 also weakens the push in the same proportion.
             if (vitaScale < 1)
                 pushForce *= vitaScale;

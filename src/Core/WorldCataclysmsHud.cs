@@ -46,7 +46,7 @@ namespace WorldCataclysms.Core
             // sample or a penalty of exactly "Ninguna". An inactive event with another penalty
             // still shows.
             if (Config.ModConfig.ShowHud == null || !Config.ModConfig.ShowHud.Value || manager == null || Player.m_localPlayer == null ||
-                (!respawnProtected && manager.Phase == EventPhase.Inactive &&
+                (!respawnProtected && manager.Phase == EventPhase.Idle &&
                 (sample == null || sample.Penalty == "Ninguna")))
             {
                 if (root != null) root.SetActive(false);
@@ -170,7 +170,7 @@ namespace WorldCataclysms.Core
             // While inactive, shows a general risk row with the day badge. Otherwise it shows
             // "Alerta" during the warning phase or "Activo", followed by the event name, whether
             // the player's biome fits, the world day, and the remaining seconds rounded up.
-            if (manager.Phase == EventPhase.Inactive) AddRow($"◆ Riesgo ambiental · {CataclysmDayScaling.GetDayBadge()}", CataclysmStatusIcons.GetPenaltySprite(sample.Penalty, false));
+            if (manager.Phase == EventPhase.Idle) AddRow($"◆ Riesgo ambiental · {CataclysmDayScaling.GetDayBadge()}", CataclysmStatusIcons.GetPenaltySprite(sample.Penalty, false));
             else AddRow((manager.Phase == EventPhase.Warning ? "◆ Alerta: " : "◆ Activo: ") + EventName(manager.EventType) +
                 " [" + BiomeName(manager.EventType) + " · Día " + CataclysmDayScaling.GetWorldDay() + "]  " + Mathf.CeilToInt(manager.RemainingSeconds) + "s",
                 eventSprite);

@@ -433,7 +433,7 @@ namespace WorldCataclysms.Survival
         private static string Effect(WorldEventManager manager,bool sheltered,bool oceanMitigated)
         {
             if(manager.Phase==EventPhase.Warning)return "Prepárate y busca refugio";
-            if(manager.Phase==EventPhase.Inactive)return "Condición natural del bioma";
+            if(manager.Phase==EventPhase.Idle)return "Condición natural del bioma";
             if(sheltered)return "El techo bloquea la exposición";
             if(oceanMitigated)return "Navegación oceánica · daño reducido 60%";
             return manager.EventType switch{

@@ -109,7 +109,7 @@ namespace WorldCataclysms.Visuals
                              player != null && !player.IsDead() && !player.InInterior() &&
                              !player.InIntro() && AppliesToBiome(player.GetCurrentBiome()) &&
                              manager != null && manager.EventType == WorldEventType.DustStorm &&
-                             manager.Phase != WorldEventPhase.Inactive;
+                             manager.Phase != EventPhase.Idle;
 
                 // Loading starts only when the effect is first needed. PrepareAssets is called
                 // again on later polls until it either succeeds or fails.

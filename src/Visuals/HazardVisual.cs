@@ -27,7 +27,7 @@ namespace WorldCataclysms.Visuals
         /// </summary>
         public static void Show(WorldEventType type, Vector3 position, Vector3 direction, int sequence)
         {
-            if (type == WorldEventType.Lightning)
+            if (type == WorldEventType.Thunderstorm)
                 LightningVisual.Show(position, sequence);
             else if (type == WorldEventType.MeteorShower)
                 SpawnMeteor(position, sequence);

@@ -51,7 +51,7 @@ namespace WorldCataclysms.Visuals
             nextPoll = Time.realtimeSinceStartup + 0.5f;
             if (ZNet.instance == null || ZNet.instance.IsDedicated()) return;
             var manager = WorldEventManager.Instance;
-            if (manager == null || manager.EventType != WorldEventType.MeteorShower || manager.Phase == EventPhase.Inactive) return;
+            if (manager == null || manager.EventType != WorldEventType.MeteorShower || manager.Phase == EventPhase.Idle) return;
             var assets = AssetManager.Instance;
             if (!assets.IsReady()) return;
             try
