@@ -57,6 +57,7 @@ namespace GameHost
                 }
             }
             EngineLoop.Reset();
+            Terminal.commands.Clear(); // a fresh game knows no mod's commands yet
             Paths.ConfigPath = Path.Combine(DataDir, "BepInEx", "config");
             PlayerPrefs.FilePath = Path.Combine(DataDir, "PlayerPrefs.txt");
             UnityEngine.Random.InitState(Seed);
@@ -82,9 +83,9 @@ namespace GameHost
             foreach ((string name, bool wet, bool cold, float wind) in new[] { ("ThunderStorm", true, false, 0.9f), ("Rain", true, false, 0.5f),
                 ("SwampRain", true, false, 0.3f), ("Misty", false, false, 0.2f), ("Twilight_Clear", false, false, 0.2f), ("Clear", false, false, 0.2f),
                 ("Ashlands_RainCinder", false, false, 0.6f), ("SnowStorm", false, true, 0.9f) })
-                env.m_environments.Add(new EnvSetup { m_name = name, m_default = name == "Clear", m_isWet = wet, m_isCold = cold, m_isFreezing = cold,
-                    m_windMin = wind * 0.5f, m_windMax = wind, m_lightIntensityDay = 1.2f, m_lightIntensityNight = 0.2f, m_fogDensityDay = 0.001f });
+                env.m_environments.Add(new EnvSetup { m_name = name, m_isWet = wet, m_isCold = cold, m_isFreezing = cold, m_windMin = wind * 0.5f, m_windMax = wind });
             env.m_worldEnvironment = "Clear";
+            new GameObject("Main Camera", typeof(Camera)).transform.position = new Vector3(0f, 2f, -4f);
             new GameObject("GUI", typeof(RectTransform), typeof(Hud), typeof(MessageHud), typeof(InventoryGui), typeof(Console));
 
             // The menu's ObjectDB with the item prefabs (kept out of sight under an inactive holder).
@@ -126,7 +127,7 @@ namespace GameHost
             projectile.m_hitEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = impact } };
             AssetManager.Instance.AddAsset(meteor);
             foreach (string name in new[] { "dust_particle", "slowwispysmoke_nearfade" })
-                AssetManager.Instance.AddAsset(new Material(Shader.Find("Particles/Standard Unlit")) { name = name });
+                AssetManager.Instance.AddAsset(new Material(Shader.Find("Particles/Standard Unlit")) { name = name, mainTexture = new Texture2D(64, 64, TextureFormat.RGBA32, false) });
             // The vanilla torch is made by hand (no station), from wood and resin.
             Recipe torchRecipe = ScriptableObject.CreateInstance<Recipe>();
             torchRecipe.name = "Recipe_Torch";
@@ -170,6 +171,7 @@ namespace GameHost
         {
             GameObject prefab = Spawn(name, x, z, "character", new Vector3(1f, 1f, 1.4f), typeof(ZNetView), typeof(Character), typeof(MonsterAI));
             prefab.GetComponent<Character>().m_faction = faction;
+            prefab.GetComponent<MonsterAI>().m_attackDamage = 2f; // small Meadows creatures: the player here does not fight back
             GameObject go = UnityEngine.Object.Instantiate(prefab);
             UnityEngine.Object.DestroyImmediate(prefab);
             go.name = name;
@@ -225,7 +227,19 @@ namespace GameHost
             string[] w = line.Trim().Split((char[])null, 2, StringSplitOptions.RemoveEmptyEntries);
             if (w.Length == 0 || Closed) return;
             string arg = w.Length > 1 ? w[1].Trim() : "";
-            switch (w[0].ToLowerInvariant())
+            try
+            {
+                Run(w[0].ToLowerInvariant(), arg, line);
+            }
+            catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is OverflowException)
+            {
+                Say("[Host] cannot run '" + line.Trim() + "': " + ex.Message);
+            }
+        }
+
+        private void Run(string word, string arg, string line)
+        {
+            switch (word)
             {
                 case "wait": Wait(float.Parse(arg, CultureInfo.InvariantCulture)); break;
                 case "biome": WorldGenerator.instance.m_biome = Enum.Parse<Heightmap.Biome>(arg, true); break;
