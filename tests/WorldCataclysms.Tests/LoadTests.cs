@@ -13,7 +13,7 @@ namespace WorldCataclysms.Tests
         public void PluginLoadsRegistersAndUnloads()
         {
             using var host = new ModFixture();
-            Assert.EndsWith("[Info   :WorldCataclysms] WorldCataclysms 1.3.50 cargado correctamente.", host.Output.TrimEnd());
+            Assert.Contains("[Info   :WorldCataclysms] WorldCataclysms 1.3.50 cargado correctamente.", host.Output);
             Assert.Contains("ConfigurationVersion = 4", File.ReadAllLines(host.ConfigFile));
             Assert.True(Terminal.commands.ContainsKey("wc"));
             var target = AccessTools.Method(typeof(EnvMan), "GetEnvironmentOverride");
@@ -23,7 +23,7 @@ namespace WorldCataclysms.Tests
                 "CataclysmEnvironmentRegistry" },
                 host.PluginObject.GetComponentsInChildren<MonoBehaviour>(true).Select(c => c.GetType().Name));
 
-            var lines = host.Type("wc events").Split('\n').Select(l => l.TrimEnd('\r')).Where(l => !l.StartsWith("[") && l.Contains(": enabled="));
+            var lines = host.Line("wc events").Split('\n').Select(l => l.TrimEnd('\r')).Where(l => !l.StartsWith("[") && l.Contains(": enabled="));
             Assert.Equal(new[] {
                 "Thunderstorm: enabled=True, ambiente=WC_Thunderstorm", "ToxicFog: enabled=True, ambiente=WC_ToxicFog",
                 "MagicalAurora: enabled=True, ambiente=WC_MagicalAurora", "MeteorShower: enabled=True, ambiente=WC_MeteorShower",

@@ -1,8 +1,7 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Reflection;
 using BepInEx;
+using GameHost;
 using UnityEngine;
 using Xunit;
 
@@ -11,59 +10,60 @@ using Xunit;
 
 namespace WorldCataclysms.Tests
 {
-    // A fresh stand-in scene with a console, a temp data folder and captured standard output; the
-    // plug-in is loaded as BepInEx does it. Dispose unloads it and clears the scene.
+    // The host's world in a temp data folder, with the plug-in loaded as the host (BepInEx) loads it
+    // and standard output captured. Dispose quits the world, which unloads the plug-in.
     public sealed class ModFixture : IDisposable
     {
         private readonly StringWriter output = new StringWriter();
         private readonly TextWriter previousOut = System.Console.Out;
+        private readonly string[] options;
 
-        public ModFixture(bool load = true)
+        public ModFixture(params string[] options)
         {
-            EngineLoop.Reset();
-            Terminal.commands.Clear();
+            this.options = options;
             DataDir = Path.Combine(Path.GetTempPath(), "wc-tests-" + Guid.NewGuid().ToString("N"));
-            Paths.ConfigPath = Path.Combine(DataDir, "BepInEx", "config");
-            PlayerPrefs.FilePath = Path.Combine(DataDir, "prefs.txt");
             System.Console.SetOut(output);
-            Console = new GameObject("Console").AddComponent<global::Console>();
-            if (load) Load();
+            Start();
         }
 
         public string DataDir { get; }
-        public global::Console Console { get; }
-        public GameObject PluginObject { get; private set; }
-        public BaseUnityPlugin Plugin { get; private set; }
+        public World World { get; private set; }
+        public GameObject PluginObject => World.Plugin.gameObject;
+        public BaseUnityPlugin Plugin => World.Plugin;
         public string ConfigFile => Plugin.Config.ConfigFilePath;
         public string Output => output.ToString();
 
-        // The [BepInPlugin] class of the mod assembly, as BepInEx finds it.
-        public static Type PluginType => typeof(WorldCataclysms.Plugin).Assembly.GetTypes()
-            .Single(t => t.GetCustomAttribute<BepInPlugin>() != null);
-
-        public void Load()
+        private void Start()
         {
-            PluginObject = new GameObject("BepInEx_Manager");
-            Plugin = (BaseUnityPlugin)PluginObject.AddComponent(PluginType);
+            var args = new string[options.Length + 2];
+            args[0] = "--data"; args[1] = DataDir;
+            options.CopyTo(args, 2);
+            World = new World(args);
         }
 
-        // Types a line into the game console; returns what was printed meanwhile.
-        public string Type(string line)
+        // Runs typed lines as the host does; returns what was printed meanwhile.
+        public string Line(params string[] lines)
         {
             int start = output.GetStringBuilder().Length;
-            Console.TryRunCommand(line);
+            foreach (string line in lines) World.Line(line);
             return Output.Substring(start);
+        }
+
+        // Quits the game and starts it again on the same data folder.
+        public void Restart()
+        {
+            World.Quit();
+            Start();
         }
 
         public void Unload()
         {
-            if (PluginObject != null) UnityEngine.Object.DestroyImmediate(PluginObject);
+            if (World.Plugin != null) UnityEngine.Object.DestroyImmediate(PluginObject);
         }
 
         public void Dispose()
         {
-            Unload();
-            EngineLoop.Reset();
+            World.Quit();
             System.Console.SetOut(previousOut);
             if (Directory.Exists(DataDir)) Directory.Delete(DataDir, true);
         }
