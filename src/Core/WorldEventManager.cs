@@ -145,7 +145,7 @@ namespace WorldCataclysms.Core
             // each frame.
             if (ZNet.instance == null || ZoneSystem.instance == null)
             {
-                if (network != null) ResetSession();
+                if ((object)network != null) ResetSession();
                 return;
             }
             // A different ZNet instance means a new session. The first event waits 2700 seconds

@@ -17,7 +17,7 @@ namespace GameHost
                 System.Console.Error.WriteLine(ex.Message + "\nusage: GameHost [--data DIR] [--port N] [--connect HOST:PORT] [--name NAME] [--admin NAME] [--seed N]");
                 return 2;
             }
-            System.Console.Out.WriteLine("[Host] ready: " + (world.Connect == null ? "server on port " + world.Port : "client of " + world.Connect)
+            System.Console.Out.WriteLine("[Host] ready: " + (world.Connect == null ? "server" + (world.Port > 0 ? " on port " + world.Port : "") : "client of " + world.Connect)
                 + ", player " + world.Name + ", data " + world.DataDir);
             string line;
             while (!world.Closed && (line = System.Console.In.ReadLine()) != null) world.Line(line);

@@ -20,7 +20,7 @@ namespace GameHost
 
         // Options: --data DIR, --port N, --connect HOST:PORT, --name NAME, --admin NAME, --seed N.
         public string DataDir = "data", Connect, Name = "Player", Admin;
-        public int Port = 2456, Seed;
+        public int Port, Seed; // Port 0: a server that does not listen
 
         public Player Player;
         public Character Wild, Tame;
@@ -57,7 +57,9 @@ namespace GameHost
                 }
             }
             EngineLoop.Reset();
-            Terminal.commands.Clear(); // a fresh game knows no mod's commands yet
+            Terminal.commands.Clear(); // a fresh game knows no mod's commands or items yet
+            ItemManager.Instance.Items.Clear();
+            ItemManager.Instance.Recipes.Clear();
             Paths.ConfigPath = Path.Combine(DataDir, "BepInEx", "config");
             PlayerPrefs.FilePath = Path.Combine(DataDir, "PlayerPrefs.txt");
             UnityEngine.Random.InitState(Seed);
@@ -67,6 +69,7 @@ namespace GameHost
             // The game scene's ObjectDB wakes and takes over the menu's items, as when a world is entered.
             main.AddComponent<ObjectDB>().CopyOtherDB(menuDb);
             UnityEngine.Object.DestroyImmediate(menuDb.gameObject);
+            Network(main.GetComponent<ZNet>());
             Frame(); // the world is running before the player can type
         }
 
@@ -145,12 +148,31 @@ namespace GameHost
             Tame.gameObject.AddComponent<Tameable>().Tame();
             Workbench = Spawn("piece_workbench", -3f, -2f, "piece", new Vector3(1.5f, 1f, 1f), typeof(Piece), typeof(CraftingStation)).GetComponent<CraftingStation>();
             Workbench.GetComponent<Piece>().SetCreator(Player.GetPlayerID());
-            Built = Spawn("wood_wall", 0f, -6f, "piece", new Vector3(2f, 2f, 0.2f), typeof(Piece), typeof(WearNTear)).GetComponent<Piece>();
+            Built = Spawn("wood_wall", 0f, -6f, "piece", new Vector3(2f, 2f, 0.2f), typeof(ZNetView), typeof(Piece), typeof(WearNTear)).GetComponent<Piece>();
             Built.SetCreator(Player.GetPlayerID());
             Plant();
-            Log = Spawn("Beech_log", -5f, -5f, "Default", new Vector3(4f, 0.6f, 0.6f), typeof(TreeLog)).GetComponent<TreeLog>();
+            Log = Spawn("Beech_log", -5f, -5f, "Default", new Vector3(4f, 0.6f, 0.6f), typeof(ZNetView), typeof(TreeLog)).GetComponent<TreeLog>();
             Log.m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = db.GetItemPrefab("Wood"), m_stackMin = 2, m_stackMax = 3 });
             return db;
+        }
+
+        // A server listens on 127.0.0.1:Port when --port is given; a client joins HOST:PORT.
+        private void Network(ZNet znet)
+        {
+            try
+            {
+                if (Connect != null)
+                {
+                    int colon = Connect.LastIndexOf(':');
+                    if (colon < 0) throw new FormatException("--connect needs HOST:PORT");
+                    znet.Connect(Connect.Substring(0, colon), int.Parse(Connect.Substring(colon + 1), CultureInfo.InvariantCulture));
+                }
+                else if (Port > 0) znet.StartServer(Port);
+            }
+            catch (System.Net.Sockets.SocketException ex)
+            {
+                Say("[ZNet] cannot " + (Connect != null ? "connect to " + Connect : "listen on port " + Port) + ": " + ex.Message);
+            }
         }
 
         private static Piece.Requirement Requirement(ObjectDB db, string item, int amount) =>
@@ -172,6 +194,7 @@ namespace GameHost
             GameObject prefab = Spawn(name, x, z, "character", new Vector3(1f, 1f, 1.4f), typeof(ZNetView), typeof(Character), typeof(MonsterAI));
             prefab.GetComponent<Character>().m_faction = faction;
             prefab.GetComponent<MonsterAI>().m_attackDamage = 2f; // small Meadows creatures: the player here does not fight back
+            prefab.GetComponent<MonsterAI>().m_viewRange = 5f;    // grazing: they notice only who comes close (or hits them)
             GameObject go = UnityEngine.Object.Instantiate(prefab);
             UnityEngine.Object.DestroyImmediate(prefab);
             go.name = name;
@@ -184,7 +207,7 @@ namespace GameHost
             GameObject wood = ObjectDB.instance.GetItemPrefab("Wood"), flint = ObjectDB.instance.GetItemPrefab("Flint");
             if (Tree == null)
             {
-                Tree = Spawn("Beech1", 5f, -4f, "Default", new Vector3(1f, 8f, 1f), typeof(TreeBase)).GetComponent<TreeBase>();
+                Tree = Spawn("Beech1", 5f, -4f, "Default", new Vector3(1f, 8f, 1f), typeof(ZNetView), typeof(TreeBase)).GetComponent<TreeBase>();
                 Tree.m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = wood, m_stackMin = 2, m_stackMax = 3 });
             }
             if (Pickable == null)
@@ -270,7 +293,7 @@ namespace GameHost
             if (roof != null) UnityEngine.Object.DestroyImmediate(roof);
             roof = null;
             if (!on) return;
-            roof = Spawn("wood_roof", 0f, 0f, "piece", new Vector3(4f, 0.2f, 4f), typeof(Piece), typeof(WearNTear));
+            roof = Spawn("wood_roof", 0f, 0f, "piece", new Vector3(4f, 0.2f, 4f), typeof(ZNetView), typeof(Piece), typeof(WearNTear));
             roof.transform.position = new Vector3(0f, 2.6f, 0f);
             roof.GetComponent<Piece>().SetCreator(Player.GetPlayerID());
         }
@@ -348,8 +371,9 @@ namespace GameHost
             Player.SetCraftingStation(Workbench);
             bool ok = InventoryGui.instance.CanRepair(item);
             Player.SetCraftingStation(null);
+            float before = item.m_durability;
             if (ok) item.m_durability = item.GetMaxDurability();
-            Say("[Repair] " + name + (ok ? " repaired, durability " + F(item.m_durability) : " cannot be repaired here"));
+            Say("[Repair] " + name + (ok ? " repaired, durability " + F(before) + " -> " + F(item.m_durability) : " cannot be repaired here"));
         }
 
         private HitData HitFrom(Component target)
@@ -387,7 +411,15 @@ namespace GameHost
             Player p = Player;
             Say("[Player] health " + F(p.GetHealth()) + "/" + F(p.GetMaxHealth()) + " stamina " + F(p.GetStamina()) + "/" + F(p.GetMaxStamina())
                 + " eitr " + F(p.GetEitr()) + "/" + F(p.GetMaxEitr()) + " carry " + F(p.GetMaxCarryWeight()) + " comfort " + p.GetComfortLevel()
-                + " run " + F(p.GetRunSpeedFactor()));
+                + " run " + F(p.GetRunSpeedFactor()) + " speed " + F(SpeedFactor(p)));
+        }
+
+        // What the status effects (and the mod's patches of them) make of the player's base speed.
+        private static float SpeedFactor(Player p)
+        {
+            float speed = 1f;
+            p.GetSEMan().ApplyStatusEffectSpeedMods(ref speed, Vector3.forward);
+            return speed;
         }
 
         // The status-effect bar (name, icon text, tooltip), then every visible HUD text (debuff rows, status list).

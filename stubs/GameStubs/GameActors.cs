@@ -72,7 +72,8 @@ public class Character : MonoBehaviour
     {
         if (m_dead || hp <= 0f) return;
         m_currentHealth = Mathf.Min(GetMaxHealth(), m_currentHealth + hp);
-        if (showText) GameOut.Print("[Heal] " + name + " +" + GameOut.F(hp) + " hp " + GameOut.F(m_currentHealth) + "/" + GameOut.F(GetMaxHealth()));
+        // Printed even without the floating number (showText), as a log of every heal.
+        GameOut.Print("[Heal] " + name + " +" + GameOut.F(hp) + " hp " + GameOut.F(m_currentHealth) + "/" + GameOut.F(GetMaxHealth()));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -565,9 +566,10 @@ public class MonsterAI : BaseAI
         m_targetCreature.Damage(hit);
     }
 
+    // An enemy in view, or whoever hurt it lately, wherever they are.
     private bool Valid(Character c) => c != null && !c.IsDead()
-        && Vector3.Distance(c.transform.position, transform.position) <= m_viewRange
-        && (IsEnemy(c) || (c == m_lastAttacker && Time.time - m_lastHitTime < 20f));
+        && ((IsEnemy(c) && Vector3.Distance(c.transform.position, transform.position) <= m_viewRange)
+            || (c == m_lastAttacker && Time.time - m_lastHitTime < 20f));
 
     private Character FindEnemy()
     {

@@ -6,7 +6,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using UnityEngine;
 
 public class EnvSetup
@@ -205,16 +208,55 @@ public interface ISocket
     string GetHostName();
 }
 
-// OWN: a socket that only knows the name of the machine at the other end (loopback, or a transport's connection).
-public class LoopbackSocket : ISocket
+// OWN: a connection over a loopback TCP socket. A call is framed as the method name, then the length and
+// bytes of its arguments; one background thread reads the calls and posts them to the frame loop.
+public class TcpSocket : ISocket
 {
-    private readonly string m_hostName;
-    public LoopbackSocket(string hostName) { m_hostName = hostName; }
+    private readonly TcpClient m_client;
+    private readonly BinaryWriter m_writer;
+    public string m_hostName = "";
+
+    public TcpSocket(TcpClient client)
+    {
+        m_client = client;
+        m_writer = new BinaryWriter(client.GetStream());
+    }
+
     public string GetHostName() => m_hostName;
+
+    public void Send(string method, byte[] payload)
+    {
+        try
+        {
+            m_writer.Write(method);
+            m_writer.Write(payload.Length);
+            m_writer.Write(payload);
+            m_writer.Flush();
+        }
+        catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException) { } // the reader sees the close
+    }
+
+    // Reads calls until the connection closes, then posts "Disconnect" (with an empty package argument).
+    public void Start(ZRpc rpc)
+    {
+        rpc.Send = Send;
+        var reader = new BinaryReader(m_client.GetStream());
+        new Thread(() =>
+        {
+            try
+            {
+                while (true) rpc.Post(reader.ReadString(), reader.ReadBytes(reader.ReadInt32()));
+            }
+            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException) { }
+            rpc.Post("Disconnect", new byte[4]);
+        }) { IsBackground = true }.Start();
+    }
+
+    public void Close() => m_client.Close();
 }
 
 // One end of a connection. Invoke encodes the arguments in a ZPackage and hands the call to the OWN
-// Send sink (a transport, or Connect's loopback); Receive decodes a call and runs its handler.
+// Send sink (the TcpSocket); Receive decodes a call and runs its handler.
 public class ZRpc
 {
     private static readonly ConcurrentQueue<(ZRpc rpc, string method, byte[] payload)> s_posted = new ConcurrentQueue<(ZRpc, string, byte[])>();
@@ -263,13 +305,6 @@ public class ZRpc
 
     // OWN: queues a call that arrived; ZNet's next Update runs it (any thread may post).
     public void Post(string method, byte[] payload) => s_posted.Enqueue((this, method, payload));
-
-    // OWN: joins two ends in-process; a call made on one is run on the other on the next ZNet frame.
-    public static void Connect(ZRpc a, ZRpc b)
-    {
-        a.Send = b.Post;
-        b.Send = a.Post;
-    }
 
     // OWN: runs the calls posted before this frame.
     public static void RunPosted()
@@ -320,6 +355,9 @@ public class ZNet : MonoBehaviour
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();       // OWN: on a client, the server's peer
     public List<string> m_adminList = new List<string>();       // OWN: host names the server treats as admins
 
+    private TcpListener m_listener;                             // OWN
+    private readonly List<TcpSocket> m_sockets = new List<TcpSocket>();
+
     private void Awake()
     {
         instance = this;
@@ -328,14 +366,102 @@ public class ZNet : MonoBehaviour
 
     private void Update()
     {
+        while (m_listener != null && m_listener.Pending()) Open(m_listener.AcceptTcpClient(), "");
         ZRpc.RunPosted();
     }
 
     private void OnDestroy()
     {
+        m_peers.Clear();
+        m_listener?.Stop();
+        foreach (TcpSocket socket in m_sockets) socket.Close();
         if (instance != this) return;
         instance = null;
         ZRpc.ClearPosted();
+    }
+
+    // OWN: the server listens on 127.0.0.1:port; a client becomes a peer once its PeerInfo passes the join check.
+    public void StartServer(int port)
+    {
+        m_listener = new TcpListener(IPAddress.Loopback, port);
+        m_listener.Start();
+    }
+
+    // OWN: the client joins a server: it sends its PeerInfo (player name, uid, position, plug-ins) at once.
+    public void Connect(string host, int port)
+    {
+        ZRpc rpc = Open(new TcpClient(host, port), host + ":" + port);
+        rpc.Register<string>("Error", (r, error) => System.Console.Out.WriteLine("[ZNet] refused by the server: " + error));
+        m_peers.Add(new ZNetPeer(rpc) { m_ready = false });
+        rpc.Invoke("PeerInfo", PeerInfo());
+    }
+
+    private ZRpc Open(TcpClient client, string hostName)
+    {
+        var socket = new TcpSocket(client) { m_hostName = hostName };
+        var rpc = new ZRpc(socket);
+        rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
+        rpc.Register<ZPackage>("Disconnect", (r, p) => Disconnect(r));
+        m_sockets.Add(socket);
+        socket.Start(rpc);
+        return rpc;
+    }
+
+    private ZPackage PeerInfo()
+    {
+        var p = new ZPackage();
+        Player player = Player.m_localPlayer;
+        p.Write(player != null ? player.name : "");
+        p.Write(m_uid);
+        p.Write(player != null ? player.transform.position : Vector3.zero);
+        p.Write(Jotunn.Utils.ModCompatibility.GetModList());
+        return p;
+    }
+
+    // The other machine's PeerInfo: on the server, Jotunn's join check, then the client becomes a peer with
+    // its player's ZDO and gets the server's PeerInfo back; on a client, the server's answer.
+    private void RPC_PeerInfo(ZRpc rpc, ZPackage p)
+    {
+        string name = p.ReadString();
+        long uid = p.ReadLong();
+        var zdo = new ZDO { m_owner = uid };
+        zdo.SetPosition(p.ReadVector3());
+        ZPackage mods = p.ReadPackage();
+        var socket = (TcpSocket)rpc.GetSocket();
+        if (!m_isServer)
+        {
+            ZNetPeer server = m_peers.Find(x => x.m_rpc == rpc);
+            if (server == null) return;
+            server.m_uid = uid;
+            server.m_playerName = name;
+            server.m_characterZDO = zdo;
+            server.m_ready = true;
+            System.Console.Out.WriteLine("[ZNet] joined the server of " + name + " at " + socket.GetHostName());
+            return;
+        }
+        if (m_peers.Exists(x => x.m_rpc == rpc)) return;
+        string error = Jotunn.Utils.ModCompatibility.Check(mods);
+        if (error != null)
+        {
+            rpc.Invoke("Error", error);
+            System.Console.Out.WriteLine("[ZNet] refused " + name + ": " + error);
+            socket.Close();
+            return;
+        }
+        socket.m_hostName = name;
+        m_peers.Add(new ZNetPeer(rpc) { m_uid = uid, m_playerName = name, m_characterZDO = zdo });
+        rpc.Invoke("PeerInfo", PeerInfo());
+        System.Console.Out.WriteLine("[ZNet] " + name + " joined");
+    }
+
+    private void Disconnect(ZRpc rpc)
+    {
+        ((TcpSocket)rpc.GetSocket()).Close();
+        m_sockets.Remove((TcpSocket)rpc.GetSocket());
+        ZNetPeer peer = m_peers.Find(x => x.m_rpc == rpc);
+        if (peer == null) return;
+        m_peers.Remove(peer);
+        System.Console.Out.WriteLine(m_isServer ? "[ZNet] " + peer.m_playerName + " left" : "[ZNet] disconnected from the server");
     }
 
     public bool IsServer() => m_isServer;

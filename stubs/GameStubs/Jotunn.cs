@@ -1,7 +1,9 @@
 // Stand-in for Jotunn (the modding library the plug-in depends on): console commands, item and recipe
-// registration, the vanilla-prefab event, soft asset references and the network compatibility marker.
+// registration, the vanilla-prefab event, soft asset references, the network compatibility marker and its join check.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using SoftReferenceableAssets;
@@ -42,6 +44,25 @@ namespace Jotunn.Managers
 
         public readonly List<CustomItem> Items = new List<CustomItem>();
         public readonly List<CustomRecipe> Recipes = new List<CustomRecipe>();
+
+        // Like the library, it patches the game: whenever an ObjectDB wakes or copies another, the
+        // custom items and their recipes go into it, then the mods hear OnItemsRegistered.
+        static ItemManager()
+        {
+            var harmony = new Harmony(Main.ModGuid);
+            var postfix = new HarmonyMethod(typeof(ItemManager), nameof(RegisterIn));
+            harmony.Patch(AccessTools.Method(typeof(ObjectDB), "Awake"), postfix: postfix);
+            harmony.Patch(AccessTools.Method(typeof(ObjectDB), "CopyOtherDB"), postfix: postfix);
+        }
+
+        private static void RegisterIn(ObjectDB __instance)
+        {
+            foreach (CustomItem item in Instance.Items)
+                if (item.ItemPrefab != null && !__instance.m_items.Contains(item.ItemPrefab)) __instance.m_items.Add(item.ItemPrefab);
+            foreach (CustomItem item in Instance.Items) item.Recipe?.AddTo(__instance);
+            foreach (CustomRecipe recipe in Instance.Recipes) recipe.AddTo(__instance);
+            OnItemsRegistered?.Invoke();
+        }
 
         public bool AddItem(CustomItem customItem)
         {
@@ -104,6 +125,10 @@ namespace Jotunn.Entities
             ItemPrefab.name = name;
             ItemDrop = ItemPrefab.GetComponent<ItemDrop>();
             if (ItemDrop != null && !string.IsNullOrEmpty(itemConfig.Name)) ItemDrop.m_itemData.m_shared.m_name = itemConfig.Name;
+            if (ItemDrop != null && !string.IsNullOrEmpty(itemConfig.Description)) ItemDrop.m_itemData.m_shared.m_description = itemConfig.Description;
+            if (itemConfig.Requirements != null)
+                Recipe = new CustomRecipe(new RecipeConfig { Item = name, CraftingStation = itemConfig.CraftingStation,
+                    MinStationLevel = itemConfig.MinStationLevel, Requirements = itemConfig.Requirements });
         }
 
         private static GameObject holder;
@@ -111,6 +136,7 @@ namespace Jotunn.Entities
         public GameObject ItemPrefab { get; set; }
         public ItemDrop ItemDrop { get; set; }
         public ItemConfig ItemConfig { get; set; }
+        public CustomRecipe Recipe { get; set; }
     }
 
     public class CustomRecipe
@@ -118,9 +144,34 @@ namespace Jotunn.Entities
         public CustomRecipe(RecipeConfig recipeConfig)
         {
             RecipeConfig = recipeConfig;
+            Recipe = ScriptableObject.CreateInstance<global::Recipe>();
+            Recipe.name = "Recipe_" + recipeConfig.Item;
         }
 
         public RecipeConfig RecipeConfig { get; set; }
+        public global::Recipe Recipe { get; set; }
+
+        // Resolves the item, the station (a crafting station of that name in the world) and the
+        // requirements to the database's items; a recipe whose items it lacks is left out of it.
+        internal void AddTo(ObjectDB db)
+        {
+            RecipeConfig c = RecipeConfig;
+            GameObject item = db.GetItemPrefab(c.Item);
+            var resources = new List<Piece.Requirement>();
+            foreach (RequirementConfig r in c.Requirements ?? new RequirementConfig[0])
+            {
+                GameObject res = db.GetItemPrefab(r.Item);
+                if (res == null) return;
+                resources.Add(new Piece.Requirement { m_resItem = res.GetComponent<ItemDrop>(), m_amount = r.Amount, m_amountPerLevel = r.AmountPerLevel });
+            }
+            if (item == null) return;
+            Recipe.m_item = item.GetComponent<ItemDrop>();
+            Recipe.m_minStationLevel = c.MinStationLevel;
+            Recipe.m_resources = resources.ToArray();
+            Recipe.m_craftingStation = EngineLoop.Objects.Where(go => go.name == c.CraftingStation)
+                .Select(go => go.GetComponent<CraftingStation>()).FirstOrDefault(s => s != null);
+            if (!db.m_recipes.Contains(Recipe)) db.m_recipes.Add(Recipe);
+        }
     }
 }
 
@@ -183,5 +234,70 @@ namespace Jotunn.Utils
 
         public CompatibilityLevel EnforceModOnClients { get; }
         public VersionStrictness EnforceVersion { get; }
+    }
+
+    // OWN: Jotunn's join check. A joining client sends its plug-ins (GUID, version, level, strictness); the
+    // server refuses it when a plug-in marked EveryoneMustHaveMod on either side is missing on the other, or
+    // the versions differ in the parts the stricter of the two attributes names.
+    public static class ModCompatibility
+    {
+        private static List<(string guid, string version, int level, int strictness)> Local()
+        {
+            var list = new List<(string, string, int, int)>();
+            foreach (GameObject go in EngineLoop.Objects)
+            {
+                BepInEx.BaseUnityPlugin plugin = go.GetComponent<BepInEx.BaseUnityPlugin>();
+                if (plugin == null) continue;
+                var compat = (NetworkCompatibilityAttribute)Attribute.GetCustomAttribute(plugin.GetType(), typeof(NetworkCompatibilityAttribute));
+                list.Add((plugin.Info.GUID, plugin.Info.Version, (int)(compat?.EnforceModOnClients ?? CompatibilityLevel.NotEnforced), (int)(compat?.EnforceVersion ?? VersionStrictness.None)));
+            }
+            return list;
+        }
+
+        public static ZPackage GetModList()
+        {
+            var p = new ZPackage();
+            var mods = Local();
+            p.Write(mods.Count);
+            foreach (var m in mods)
+            {
+                p.Write(m.guid);
+                p.Write(m.version);
+                p.Write(m.level);
+                p.Write(m.strictness);
+            }
+            return p;
+        }
+
+        // Null when the client may join, else the reason it is refused.
+        public static string Check(ZPackage clientMods)
+        {
+            var client = new List<(string guid, string version, int level, int strictness)>();
+            for (int n = clientMods.ReadInt(); n > 0; n--) client.Add((clientMods.ReadString(), clientMods.ReadString(), clientMods.ReadInt(), clientMods.ReadInt()));
+            var server = Local();
+            var errors = new List<string>();
+            foreach (var s in server)
+            {
+                int i = client.FindIndex(c => c.guid == s.guid);
+                if (i < 0)
+                {
+                    if (s.level == (int)CompatibilityLevel.EveryoneMustHaveMod) errors.Add(s.guid + " " + s.version + " is missing on the client");
+                    continue;
+                }
+                var c = client[i];
+                int parts = Math.Max(s.level == (int)CompatibilityLevel.EveryoneMustHaveMod ? s.strictness : 0, c.level == (int)CompatibilityLevel.EveryoneMustHaveMod ? c.strictness : 0);
+                string[] sv = s.version.Split('.'), cv = c.version.Split('.');
+                for (int k = 0; k < parts; k++)
+                    if ((k < sv.Length ? sv[k] : "0") != (k < cv.Length ? cv[k] : "0"))
+                    {
+                        errors.Add(s.guid + " is " + c.version + " on the client, " + s.version + " on the server");
+                        break;
+                    }
+            }
+            foreach (var c in client)
+                if (c.level == (int)CompatibilityLevel.EveryoneMustHaveMod && !server.Exists(s => s.guid == c.guid))
+                    errors.Add(c.guid + " " + c.version + " is missing on the server");
+            return errors.Count == 0 ? null : "incompatible mods: " + string.Join("; ", errors);
+        }
     }
 }

@@ -313,14 +313,15 @@ namespace UnityEngine
             }
         }
 
-        // Destroys every live object (running OnDestroy), empties the scene and sets Time back to 0.
+        // Destroys every live object (running OnDestroy), empties the scene and sets Time back to 0;
+        // realtimeSinceStartup runs on, as the process's clock does (deadlines the mod keeps in statics rely on it).
         public static void Reset()
         {
             pending.Clear();
             foreach (GameObject go in objects.ToArray())
                 if (go.transform.parent == null) DestroyNow(go);
             objects.Clear(); components.Clear(); pending.Clear();
-            Time.now = Time.unscaledNow = Time.realNow = 0;
+            Time.now = Time.unscaledNow = 0;
             Time.deltaTime = Time.unscaledDeltaTime = 0f;
             Time.frameCount = 0;
         }
@@ -697,7 +698,8 @@ namespace UnityEngine
             return new Vector3(Mathf.Clamp(point.x, lo.x, hi.x), Mathf.Clamp(point.y, lo.y, hi.y), Mathf.Clamp(point.z, lo.z, hi.z));
         }
 
-        // Distance along a ray (unit direction) to where it enters the box; false when it misses or starts inside.
+        // Distance along a ray (unit direction) to where it enters the box; false when it misses or starts inside
+        // or on it (as in the engine, a ray does not see the collider it starts in, e.g. a piece casting up from its base).
         internal bool Enter(Vector3 origin, Vector3 dir, out float distance)
         {
             float near = float.NegativeInfinity, far = float.PositiveInfinity;
@@ -718,7 +720,7 @@ namespace UnityEngine
                 far = Math.Min(far, Math.Max(t1, t2));
             }
             distance = near;
-            return near <= far && near >= 0f;
+            return near <= far && near > 0f;
         }
     }
 
