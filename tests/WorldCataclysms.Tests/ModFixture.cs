@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using BepInEx;
 using GameHost;
 using UnityEngine;
@@ -38,6 +39,8 @@ namespace WorldCataclysms.Tests
             var args = new string[options.Length + 2];
             args[0] = "--data"; args[1] = DataDir;
             options.CopyTo(args, 2);
+            // The game loads the mod once per process and registers its torches once; each world here is a new game.
+            typeof(WorldCataclysms.Core.CataclysmItems).GetField("registered", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             World = new World(args);
         }
 

@@ -86,7 +86,7 @@ namespace WorldCataclysms.Tests
 
         // Survival rules: penalty order, hydration deltas, drains above floors, danger limits.
         [Fact]
-        public void SurvivalRules_()
+        public void SurvivalRuleLimits()
         {
             Assert.Equal("Hipotermia", SurvivalRules.Penalty(true, 10f, true, 10f, true, 10f));
             Assert.Equal("Deshidratación", SurvivalRules.Penalty(false, 10f, true, 10f, true, 10f));

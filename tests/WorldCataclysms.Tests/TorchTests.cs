@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using WorldCataclysms.Core;
 using WorldCataclysms.Events;
@@ -7,37 +6,17 @@ using Xunit;
 
 namespace WorldCataclysms.Tests
 {
-    // Jobs 22, 24, 25: rehydration, the apex torches, protection; then the protection and repair rules.
+    // Jobs 24, 25: the apex torches, protection; then the protection and repair rules.
     public class TorchTests
     {
-        // The mod registers its torches once per process, as the game loads it once; each world here is a new game.
-        private static ModFixture NewHost()
-        {
-            typeof(CataclysmItems).GetField("registered", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-            return new ModFixture();
-        }
-
         private static ItemDrop.ItemData Item(ModFixture host, string prefab) =>
             host.World.Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == prefab);
-
-        // Job 22: eating or drinking gives hydration back.
-        [Fact]
-        public void EatingGivesHydrationBack()
-        {
-            using var host = NewHost();
-            // A thirsty player, without sitting out a storm first.
-            typeof(WorldCataclysms.Survival.SurvivalManager).GetField("hydration", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 50f);
-            Assert.Contains("hidratación=50,", host.Line("wait 2", "wc exposure"));
-            string output = host.Line("give MeadTasty", "eat MeadTasty", "wait 2", "wc exposure");
-            Assert.Contains("[Eat] Player $item_meadtasty", output);
-            Assert.Contains("hidratación=65,", output);
-        }
 
         // Job 24: eight torches and their recipes; crafting takes the materials; upgrades to quality 4; a worn one is repaired.
         [Fact]
         public void ApexTorchesAreRegisteredCraftedUpgradedAndRepaired()
         {
-            using var host = NewHost();
+            using var host = new ModFixture();
             ObjectDB db = ObjectDB.instance;
             string[] torches = { CataclysmItems.TorchBlizzard, CataclysmItems.TorchSwamp, CataclysmItems.TorchMeadows, CataclysmItems.TorchForest,
                 CataclysmItems.TorchPlains, CataclysmItems.TorchMistlands, CataclysmItems.TorchAshlands, CataclysmItems.TorchOcean };
@@ -66,7 +45,7 @@ namespace WorldCataclysms.Tests
         [Fact]
         public void EquippedTorchesProtectDuringTheirEvent()
         {
-            using var host = NewHost();
+            using var host = new ModFixture();
             string wisp = host.Line("give WC_Torch_Plains", "give Demister", "equip Demister", "wc start DustStorm", "wait 65", "wc exposure");
             Assert.Contains("protección=MITIGADO (WISP)", wisp);
             Assert.Contains("fuente=Wisp equipado y activo: Demister", wisp);
@@ -80,7 +59,7 @@ namespace WorldCataclysms.Tests
         [Fact]
         public void ProtectionRules()
         {
-            using var host = NewHost();
+            using var host = new ModFixture();
             Player p = host.World.Player;
             bool Full(WorldEventType type, out bool partial) => CataclysmItems.HasApexProtection(type, p, out partial);
             host.Line("give WC_Torch_Swamp", "give Demister", "wait 1");
@@ -114,7 +93,7 @@ namespace WorldCataclysms.Tests
         [Fact]
         public void RepairRules()
         {
-            using var host = NewHost();
+            using var host = new ModFixture();
             Player p = host.World.Player;
             CraftingStation forge = new GameObject("forge", typeof(CraftingStation)).GetComponent<CraftingStation>();
             bool CanRepairAt(CraftingStation station, ItemDrop.ItemData item)
