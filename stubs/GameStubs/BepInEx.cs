@@ -37,12 +37,7 @@ namespace BepInEx
     {
         public BepInDependency(string DependencyGUID, string MinimumDependencyVersion)
         {
-            this.DependencyGUID = DependencyGUID;
-            MinimumVersion = MinimumDependencyVersion;
         }
-
-        public string DependencyGUID { get; }
-        public string MinimumVersion { get; }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
@@ -254,12 +249,9 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        public void LogFatal(object data) => Log("Fatal", data);
         public void LogError(object data) => Log("Error", data);
         public void LogWarning(object data) => Log("Warning", data);
-        public void LogMessage(object data) => Log("Message", data);
         public void LogInfo(object data) => Log("Info", data);
-        public void LogDebug(object data) => Log("Debug", data);
 
         private void Log(string level, object data)
         {

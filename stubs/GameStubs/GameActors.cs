@@ -8,7 +8,7 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Boss }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters }
 
     private static readonly List<Character> s_characters = new List<Character>();
     public Faction m_faction = Faction.AnimalsVeg;

@@ -39,7 +39,6 @@ public class ItemDrop : MonoBehaviour
             public string m_name = "", m_description = "";
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1, m_maxQuality = 1;
-            public float m_weight = 1f;
             public bool m_useDurability, m_canBeReparied = true;
             public float m_maxDurability = 100f, m_durabilityPerLevel = 50f, m_durabilityDrain;
             public StatusEffect m_equipStatusEffect;
@@ -127,9 +126,6 @@ public class Inventory
         foreach (ItemDrop.ItemData item in m_inventory) if (item.m_shared.m_name == name) count += item.m_stack;
         return count;
     }
-
-    public bool HaveItem(string name, bool matchWorldLevel = true) =>
-        m_inventory.Exists(i => i.m_shared.m_name == name && (!matchWorldLevel || i.m_worldLevel >= Game.m_worldLevel));
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.FindAll(i => i.m_equipped);

@@ -79,7 +79,6 @@ public class EnvMan : MonoBehaviour
 
     public void AppendEnvironment(EnvSetup env) => m_environments.Add(env);
     public int GetDay() => m_day;
-    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
     public Vector3 GetWindDir() => m_windDir;
     public float GetWindIntensity() => m_currentEnv == null ? 0f : (m_currentEnv.m_windMin + m_currentEnv.m_windMax) * 0.5f;
 
@@ -532,11 +531,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_zdo != null && ZNet.instance != null && m_zdo.m_owner == ZNet.instance.GetUID();
-
-    public void ClaimOwnership()
-    {
-        if (m_zdo != null && ZNet.instance != null) m_zdo.m_owner = ZNet.instance.GetUID();
-    }
 }
 
 public class Terminal : MonoBehaviour

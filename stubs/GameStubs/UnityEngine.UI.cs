@@ -34,7 +34,7 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public float matchWidthOrHeight { get; set; }
@@ -42,7 +42,7 @@ namespace UnityEngine.UI
 
     public class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { Unconstrained, PreferredSize }
         public FitMode verticalFit { get; set; }
     }
 

@@ -11,7 +11,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine
@@ -284,7 +284,6 @@ namespace UnityEngine
         public static float unscaledTime => (float)unscaledNow;
         public static float unscaledDeltaTime { get; internal set; }
         public static float realtimeSinceStartup => (float)realNow;
-        public static int frameCount { get; internal set; }
     }
 
     // OWN: the frame driver. The host and the tests call Step once per frame.
@@ -301,7 +300,6 @@ namespace UnityEngine
         {
             Time.deltaTime = Time.unscaledDeltaTime = dt;
             Time.now += dt; Time.unscaledNow += dt; Time.realNow += dt;
-            Time.frameCount++;
             foreach (Component c in components.ToArray())
                 if (c is Behaviour b && b.state == 0 && b.enabled && b.go.activeInHierarchy) Messages.Send(b, "Update");
             int i;
@@ -323,7 +321,6 @@ namespace UnityEngine
             objects.Clear(); components.Clear(); pending.Clear();
             Time.now = Time.unscaledNow = 0;
             Time.deltaTime = Time.unscaledDeltaTime = 0f;
-            Time.frameCount = 0;
         }
 
         internal static void Schedule(Object o, float t)
@@ -482,7 +479,6 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
         public static float Abs(float f) => Math.Abs(f);
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
@@ -740,22 +736,12 @@ namespace UnityEngine
                 return new Vector2(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * radius);
             }
         }
-
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                Vector3 p;
-                do p = new Vector3(value * 2f - 1f, value * 2f - 1f, value * 2f - 1f); while (p.sqrMagnitude > 1f);
-                return p;
-            }
-        }
     }
 
     // ---- Physics ----
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Impulse = 1 }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
+    public enum ForceMode { Impulse = 1 }
 
     public class Collider : Component
     {
@@ -904,7 +890,6 @@ namespace UnityEngine
         }
 
         public static bool HasKey(string key) => values.ContainsKey(key);
-        public static void DeleteKey(string key) => values.Remove(key);
         public static int GetInt(string key, int defaultValue = 0) => values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
         public static float GetFloat(string key, float defaultValue = 0f) => values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
         public static string GetString(string key, string defaultValue = "") => values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
@@ -915,12 +900,12 @@ namespace UnityEngine
 
     // ---- Rendering, audio, particles, meshes, textures: plain holders, nothing is drawn ----
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum TextureFormat { RGBA32 = 4 }
     public enum LightType { Spot, Directional, Point }
     public enum AudioRolloffMode { Logarithmic, Linear }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
     public enum FontStyle { Normal, Bold }
     public enum TextAnchor { UpperLeft = 0, MiddleLeft = 3 }
     public enum HorizontalWrapMode { Wrap, Overflow }
@@ -1130,8 +1115,8 @@ namespace UnityEngine
     }
 
     public enum ParticleSystemSimulationSpace { Local, World }
-    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5 }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemShapeType { Cone = 4, Box = 5 }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
     public enum ParticleSystemRenderMode { Billboard }
     public enum ParticleSystemAnimationMode { Grid }
     public enum ParticleSystemAnimationTimeMode { Lifetime }
