@@ -50,6 +50,8 @@ namespace WorldCataclysms.Core
 
             // A new grant replaces the end time rather than adding to it.
             invulnerableUntil = Time.realtimeSinceStartup + duration;
+            // A grant clears the death flag, so TickPlayerState only grants when OnRespawn did not.
+            localPlayerWasDead = false;
             SurvivalManager.ResetExposureToSafe();
 
             if (MessageHud.instance != null)

@@ -635,6 +635,7 @@ namespace WorldCataclysms.Core
             p.ReadBool();
             p.ReadBool(); p.ReadBool(); p.ReadBool();
             bool changed = Phase != incomingPhase || EventType != type || receivedEpoch != incomingEpoch;
+            EventPhase previousPhase = Phase;
             if (receivedEpoch != incomingEpoch) { receivedEpoch = incomingEpoch; strikeGate.Reset(incomingEpoch); }
             Phase = incomingPhase; EventType = type; Season = season; remaining = secs;
             // A different environment name allows the missing-environment warning to be logged
@@ -645,7 +646,7 @@ namespace WorldCataclysms.Core
             Plugin.Log.LogInfo($"{type}: {incomingPhase} ({secs:F0}s); estación={season}");
             if (incomingPhase == EventPhase.Warning) Notify(WarningMessage(type, secs));
             else if (incomingPhase == EventPhase.Active) Notify(ActiveMessage(type));
-            else if (incomingPhase == EventPhase.Idle) Notify($"{DisplayName(type)} ha terminado.");
+            else if (incomingPhase == EventPhase.Idle && previousPhase != EventPhase.Idle) Notify($"{DisplayName(type)} ha terminado.");
             AuroraVisual.SetState(type, incomingPhase);
             HookDispatcher.Invoke(PhaseChanged, type, incomingPhase);
         }

@@ -271,6 +271,7 @@ namespace GameHost
                 case "removekey": ZoneSystem.instance.RemoveGlobalKey(arg); break;
                 case "roof": Roof(arg == "on"); break;
                 case "fire": Fire(arg == "on"); break;
+                case "run": Player.SetRun(arg == "on"); break;
                 case "give": Give(arg); break;
                 case "equip": Equip(arg); break;
                 case "craft": Craft(arg); break;

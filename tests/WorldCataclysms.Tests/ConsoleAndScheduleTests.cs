@@ -115,11 +115,13 @@ namespace WorldCataclysms.Tests
             Assert.Equal(new[] { WorldEventType.MagicalAurora, WorldEventType.MeteorShower }, picks.OrderBy(t => t));
         }
 
-        // Job 11: warning, active and end messages and log lines, on the event's own clock.
+        // Job 11: warning, active and end messages and log lines, on the event's own clock; no end
+        // message on a fresh load.
         [Fact]
         public void PhaseNotifications()
         {
             using var host = new ModFixture();
+            Assert.DoesNotContain("ha terminado", host.Output);
             string warning = host.Line("wc start MagicalAurora");
             Assert.Contains("[Info   :WorldCataclysms] MagicalAurora: Warning (60s); estación=Unknown", warning);
             Assert.Contains("[Message] La aurora mágica se aproxima en 60 segundos. ¡Recursos x2 activos!", warning);

@@ -98,9 +98,7 @@ namespace WorldCataclysms.Tests
             Assert.InRange(SurvivalManager.Current.Hydration, 0f, 90f);   // 0.5 a second, ten times the usual loss
             Assert.InRange(SurvivalManager.Current.AirQuality, 0f, 0.5f);
             float stamina = host.World.Player.GetStamina();
-            host.World.Player.SetRun(true);
-            host.Line("wait 1");
-            host.World.Player.SetRun(false);
+            host.Line("run on", "wait 1", "run off");
             Assert.True(stamina - host.World.Player.GetStamina() > 10f); // running drain plus the dust's fatigue
             string wisp = host.Line("give Demister", "equip Demister", "wait 2", "wc exposure");
             Assert.Contains("Refugio=False", wisp);
@@ -129,7 +127,7 @@ namespace WorldCataclysms.Tests
             using var host = new ModFixture();
             host.Line("wc start Thunderstorm", "wait 61");
             string died = host.Line("die", "wait 1.05");
-            Assert.Contains("Escudo del Renacido: 10s", died);
+            Assert.Single(Regex.Matches(died, "Escudo del Renacido: 10s"));   // one death, one grant
             Assert.Contains("protección=RENACIDO (INMUNE)", host.Line("wc exposure"));
             Player p = host.World.Player;
             string hit = Capture(host, () => StrikeDamage.ApplyArea(p.transform.position, Vector3.forward, 3f, HazardDamageType.Lightning, 50f, 50f, 0f, 0f, 0f, true));

@@ -91,6 +91,8 @@ namespace WorldCataclysms.Tests
             using var bob = new Client(port, "Bob");
             Until(server, bob, "[ZNet] joined the server of Player");
             Assert.Contains("[ZNet] Bob joined", server.Output);
+            Until(server, bob, "Thunderstorm: Idle (0s)");
+            Assert.DoesNotContain("ha terminado", bob.Output);   // joining ends nothing
             server.Line("wc start ToxicFog");
             Until(server, bob, "La niebla tóxica se aproxima en 60 segundos.");
             server.World.Wait(60f);
