@@ -91,9 +91,7 @@ public class Character : MonoBehaviour
         if (m_baseAI != null && !m_baseAI.IsAlerted() && hit.m_backstabBonus > 1f) hit.ApplyModifier(hit.m_backstabBonus);
         float total = hit.GetTotalDamage();
         if (total <= 0f) return;
-        m_currentHealth = Mathf.Max(0f, m_currentHealth - total);
-        GameOut.Print("[Damage] " + name + " -" + GameOut.F(total) + " (" + hit.m_damage.GetMajorityDamageType() + ") hp "
-            + GameOut.F(m_currentHealth) + "/" + GameOut.F(GetMaxHealth()));
+        GameOut.Hurt(this, ref m_currentHealth, GetMaxHealth(), total, hit);
         if (m_baseAI != null) m_baseAI.OnDamaged(hit.GetAttacker());
         if (m_currentHealth <= 0f) OnDeath();
     }

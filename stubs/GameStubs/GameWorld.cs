@@ -62,7 +62,7 @@ public class EnvMan : MonoBehaviour
         string wanted = GetEnvironmentOverride();
         EnvSetup next = Find(wanted) ?? Find(m_worldEnvironment);
         if (next == null || next == m_currentEnv) return;
-        if (m_currentEnv != null) System.Console.Out.WriteLine("[EnvMan] environment: " + m_currentEnv.m_name + " -> " + next.m_name);
+        if (m_currentEnv != null) GameOut.Print("[EnvMan] environment: " + m_currentEnv.m_name + " -> " + next.m_name);
         m_currentEnv = next;
     }
 
@@ -390,7 +390,7 @@ public class ZNet : MonoBehaviour
     public void Connect(string host, int port)
     {
         ZRpc rpc = Open(new TcpClient(host, port), host + ":" + port);
-        rpc.Register<string>("Error", (r, error) => System.Console.Out.WriteLine("[ZNet] refused by the server: " + error));
+        rpc.Register<string>("Error", (r, error) => GameOut.Print("[ZNet] refused by the server: " + error));
         m_peers.Add(new ZNetPeer(rpc) { m_ready = false });
         rpc.Invoke("PeerInfo", PeerInfo());
     }
@@ -435,7 +435,7 @@ public class ZNet : MonoBehaviour
             server.m_playerName = name;
             server.m_characterZDO = zdo;
             server.m_ready = true;
-            System.Console.Out.WriteLine("[ZNet] joined the server of " + name + " at " + socket.GetHostName());
+            GameOut.Print("[ZNet] joined the server of " + name + " at " + socket.GetHostName());
             return;
         }
         if (m_peers.Exists(x => x.m_rpc == rpc)) return;
@@ -443,14 +443,14 @@ public class ZNet : MonoBehaviour
         if (error != null)
         {
             rpc.Invoke("Error", error);
-            System.Console.Out.WriteLine("[ZNet] refused " + name + ": " + error);
+            GameOut.Print("[ZNet] refused " + name + ": " + error);
             socket.Close();
             return;
         }
         socket.m_hostName = name;
         m_peers.Add(new ZNetPeer(rpc) { m_uid = uid, m_playerName = name, m_characterZDO = zdo });
         rpc.Invoke("PeerInfo", PeerInfo());
-        System.Console.Out.WriteLine("[ZNet] " + name + " joined");
+        GameOut.Print("[ZNet] " + name + " joined");
     }
 
     private void Disconnect(ZRpc rpc)
@@ -460,7 +460,7 @@ public class ZNet : MonoBehaviour
         ZNetPeer peer = m_peers.Find(x => x.m_rpc == rpc);
         if (peer == null) return;
         m_peers.Remove(peer);
-        System.Console.Out.WriteLine(m_isServer ? "[ZNet] " + peer.m_playerName + " left" : "[ZNet] disconnected from the server");
+        GameOut.Print(m_isServer ? "[ZNet] " + peer.m_playerName + " left" : "[ZNet] disconnected from the server");
     }
 
     public bool IsServer() => m_isServer;
@@ -548,7 +548,7 @@ public class Terminal : MonoBehaviour
 
     public void AddString(string text)
     {
-        System.Console.Out.WriteLine(text);
+        GameOut.Print(text);
     }
 }
 
@@ -589,7 +589,7 @@ public class MessageHud : MonoBehaviour
 
     public void ShowMessage(MessageType type, string text, int amount, Sprite icon, bool flag1, bool flag2)
     {
-        System.Console.Out.WriteLine("[Message] " + text);
+        GameOut.Print("[Message] " + text);
     }
 }
 

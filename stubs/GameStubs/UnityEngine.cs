@@ -315,7 +315,6 @@ namespace UnityEngine
         // realtimeSinceStartup runs on, as the process's clock does (deadlines the mod keeps in statics rely on it).
         public static void Reset()
         {
-            pending.Clear();
             foreach (GameObject go in objects.ToArray())
                 if (go.transform.parent == null) DestroyNow(go);
             objects.Clear(); components.Clear(); pending.Clear();
