@@ -1,7 +1,7 @@
 /*
  * During a Magical Aurora, when the creature rules prevent surprise for the damaged character,
- * sets the hit's backstab bonus to 1 and marks the character for retaliation if the hit has an
- * attacker. Only the owning instance does this, and Priority.Last runs this prefix after other
+ * sets the hit's backstab bonus to 1 and marks the character for retaliation if a player dealt the
+ * hit. Only the owning instance does this, and Priority.Last runs this prefix after other
  * prefixes.
  */
 using HarmonyLib;
@@ -20,7 +20,7 @@ namespace WorldCataclysms.Core
             if (!CreatureEventRules.PreventSurprise(CompleteRules.ActiveFor(WorldEventType.MagicalAurora, __instance), __instance is Player, __instance.IsTamed(), __instance.IsBoss())) return;
 
             hit.m_backstabBonus = 1f;
-            if (hit.GetAttacker() != null) AuroraRetaliation.Mark(__instance);
+            if (hit.GetAttacker() is Player) AuroraRetaliation.Mark(__instance);
         }
     }
 }

@@ -304,7 +304,7 @@ namespace WorldCataclysms.Core
             active = events.FirstOrDefault(e => e.Type == type);
             if (active == null) return;
             EventSettings settings = ModConfig.Events[type];
-            timeline.Restore(phase, Time.realtimeSinceStartup, PlayerPrefs.GetFloat(PersistenceKey("Remaining"), 0f), settings.Duration.Value);
+            timeline.Restore(phase, Time.realtimeSinceStartup, PlayerPrefs.GetFloat(PersistenceKey("Remaining"), 0f), CataclysmDayScaling.GetScaledDuration(type));
             if (phase == EventPhase.Active) active.BeginServer(Time.realtimeSinceStartup);
             PublishState();
         }
