@@ -319,6 +319,7 @@ namespace WorldCataclysms.Core
             string sessionEpoch = p.ReadString(); EventPhase phase = (EventPhase)p.ReadInt(); var type = (WorldEventType)p.ReadInt();
             float seconds = p.ReadSingle();
             WorldSeason season = (WorldSeason)p.ReadInt(); string env = p.ReadString(); p.ReadBool(); bool temperature = p.ReadBool(); bool hydration = p.ReadBool(); bool airQuality = p.ReadBool();
+            EventPhase previousPhase = Phase;
             bool changed = Phase != phase || EventType != type || receivedEpoch != sessionEpoch;
             if (receivedEpoch != sessionEpoch) { receivedEpoch = sessionEpoch; strikeGate.Reset(sessionEpoch); }
             Phase = phase; EventType = type; Season = season; remaining = seconds; receivedAt = Time.realtimeSinceStartup; if (EnvironmentName != env) environmentWarned = false; EnvironmentName = env;
@@ -327,7 +328,7 @@ namespace WorldCataclysms.Core
             Plugin.Log.LogInfo($"{type}: {phase} ({seconds:F0}s); estación={season}");
             if (phase == EventPhase.Warning) Notify(WarningMessage(type, seconds));
             else if (phase == EventPhase.Active) Notify(ActiveMessage(type));
-            else if (phase == EventPhase.Idle) Notify($"{DisplayName(type)} ha terminado.");
+            else if (phase == EventPhase.Idle && previousPhase != EventPhase.Idle) Notify($"{DisplayName(type)} ha terminado.");
             AuroraVisual.SetState(type, phase);
             HookDispatcher.Invoke(PhaseChanged, type, phase);
         }

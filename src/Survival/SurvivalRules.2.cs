@@ -24,7 +24,7 @@ internal static class SurvivalRules
     public static float HydrationDelta(bool enabled, bool active, bool meteorShower, bool sheltered)
     {
         if (!enabled) return 0f;
-        if (active && meteorShower) return -0.075f;
+        if (active && meteorShower && !sheltered) return -0.075f;
         if (active && !sheltered) return -0.035f;
         // Shelter replenishes slowly.
         return sheltered ? .05f : 0f;
