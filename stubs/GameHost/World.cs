@@ -1,4 +1,4 @@
-// The host's world: it does what the game and BepInEx do around the plug-in (PLAN.md section 5), with the
+// The host's world: it does what the game and BepInEx do around the plug-in, with the
 // stand-ins. Program.cs drives it from standard input; the tests use it directly.
 using System;
 using System.Collections.Generic;
@@ -244,7 +244,7 @@ namespace GameHost
         private static void Say(string text) => System.Console.Out.WriteLine(text);
         private static string F(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
 
-        // Runs one typed line (PLAN.md section 5); anything the host does not know goes to the game console.
+        // Runs one typed line (the README lists them); anything the host does not know goes to the game console.
         public void Line(string line)
         {
             string[] w = line.Trim().Split((char[])null, 2, StringSplitOptions.RemoveEmptyEntries);

@@ -9,14 +9,14 @@ using Xunit;
 
 namespace WorldCataclysms.Tests
 {
-    // Jobs 3-13 and 36 (PhaseChanged): the console, the scheduler, phase messages and the weather.
+    // The console, the scheduler, phase messages and the weather.
     public class ConsoleAndScheduleTests
     {
         private const string Idle = "WorldCataclysms 1.3.50: ninguno / Idle; fase=0s; próximo ciclo=2700s; estación=Unknown; ambiente=\n";
 
         internal static string[] Lines(string text) => text.Replace("\r", "").Split('\n', StringSplitOptions.RemoveEmptyEntries);
 
-        // Job 3: `wc`, `wc status` and `wc schedule` print the same schedule report; other words print the usage.
+        // `wc`, `wc status` and `wc schedule` print the same schedule report; other words print the usage.
         [Fact]
         public void StatusAndScheduleReport()
         {
@@ -30,7 +30,7 @@ namespace WorldCataclysms.Tests
                 host.Line("wc status"));
         }
 
-        // Job 4: `wc start` replies and warns, and refuses usage errors, retired events, a disabled mod,
+        // `wc start` replies and warns, and refuses usage errors, retired events, a disabled mod,
         // a busy timeline and Blizzard in Mountain.
         [Fact]
         public void StartRepliesAndRefuses()
@@ -56,7 +56,7 @@ namespace WorldCataclysms.Tests
             Assert.Equal(EventPhase.Idle, WorldEventManager.Instance.Phase);
         }
 
-        // Job 5: `wc stop` ends a warning or an event and restarts the automatic cycle.
+        // `wc stop` ends a warning or an event and restarts the automatic cycle.
         [Fact]
         public void StopEndsTheEvent()
         {
@@ -70,7 +70,7 @@ namespace WorldCataclysms.Tests
             Assert.Contains("[EnvMan] environment: WC_ToxicFog -> Clear", host.Line("wait 1"));
         }
 
-        // Jobs 6-9: `wc perf`, `wc events`, `wc environments` and `wc exposure` answer.
+        // `wc perf`, `wc events`, `wc environments` and `wc exposure` answer.
         [Fact]
         public void ReportCommandsAnswer()
         {
@@ -85,7 +85,7 @@ namespace WorldCataclysms.Tests
             Assert.Matches(@"^Refugio=\w+, lluvia=False, temperatura=\d+, hidratación=\d+, aire=\d+%, penalización=.*; fase=Active; protección=", exposure);
         }
 
-        // Job 10: after 2700 s the scheduler picks an event; with nothing fitting (no biome) it retries in 30 s.
+        // After 2700 s the scheduler picks an event; with nothing fitting (no biome) it retries in 30 s.
         // The pick follows season (winter: no ToxicFog, no DustStorm), biome (Mountain: no Blizzard) and
         // history (not the last event), over several draws from a saved world whose cycle is due.
         [Fact]
@@ -115,7 +115,7 @@ namespace WorldCataclysms.Tests
             Assert.Equal(new[] { WorldEventType.MagicalAurora, WorldEventType.MeteorShower }, picks.OrderBy(t => t));
         }
 
-        // Job 11: warning, active and end messages and log lines, on the event's own clock; no end
+        // Warning, active and end messages and log lines, on the event's own clock; no end
         // message on a fresh load.
         [Fact]
         public void PhaseNotifications()
@@ -137,7 +137,7 @@ namespace WorldCataclysms.Tests
             Assert.Contains("próximo ciclo=2700s", host.Line("wc status"));
         }
 
-        // Job 12: the six WC_* environments are cloned from the base ones and tuned.
+        // The six WC_* environments are cloned from the base ones and tuned.
         [Fact]
         public void EventEnvironmentsRegistered()
         {
@@ -154,7 +154,7 @@ namespace WorldCataclysms.Tests
             Assert.False(Env("SnowStorm").m_isWet); // the base stays as it was
         }
 
-        // Job 13: the event's weather is forced only while active and only where the event applies.
+        // The event's weather is forced only while active and only where the event applies.
         [Fact]
         public void WeatherFollowsTheActiveEvent()
         {
@@ -168,7 +168,7 @@ namespace WorldCataclysms.Tests
             Assert.False(EnvMan.IsFreezing());
         }
 
-        // Job 36: PhaseChanged subscribers hear Warning, Active and Idle; a throwing one is logged and the others still run.
+        // PhaseChanged subscribers hear Warning, Active and Idle; a throwing one is logged and the others still run.
         [Fact]
         public void PhaseChangedReachesEverySubscriber()
         {

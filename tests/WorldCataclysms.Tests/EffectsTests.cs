@@ -9,14 +9,14 @@ using Xunit;
 
 namespace WorldCataclysms.Tests
 {
-    // Jobs 14 to 19, 23, 25 and 28: what the events do to the world, driven by typed lines.
+    // What the events do to the world, driven by typed lines.
     public class EffectsTests
     {
         // Lines of the form "[Damage] <who> -<n> (<type>) ..." printed by the game stand-in.
         private static IEnumerable<string> Hits(string output, string who, string type) =>
             output.Split('\n').Where(l => l.StartsWith("[Damage] " + who + " -") && l.Contains("(" + type + ")"));
 
-        // Job 14: strike waves around the player land 1.4 s after their warning and hit what is in range.
+        // Strike waves around the player land 1.4 s after their warning and hit what is in range.
         [Fact]
         public void ThunderstormStrikesLandOnWhatIsInRange()
         {
@@ -32,7 +32,7 @@ namespace WorldCataclysms.Tests
             Assert.NotEmpty(Hits(storm, "Beech1", "Chop"));
         }
 
-        // Job 15: air falls to toxic, the player's health falls to its floor, creatures take poison.
+        // Air falls to toxic, the player's health falls to its floor, creatures take poison.
         [Fact]
         public void ToxicFogPoisonsCreaturesAndChokesThePlayer()
         {
@@ -46,7 +46,7 @@ namespace WorldCataclysms.Tests
             Assert.Equal(18f, host.World.Player.GetHealth(), 2); // 18% of 100 is the exposure floor
         }
 
-        // Job 16: comfort, speed, double harvest, tamed creatures healed, retaliation of a hit creature.
+        // Comfort, speed, double harvest, tamed creatures healed, retaliation of a hit creature.
         [Fact]
         public void MagicalAuroraDoublesHarvestHealsAndRetaliates()
         {
@@ -64,7 +64,7 @@ namespace WorldCataclysms.Tests
             Assert.Contains("[Damage] Player -4 (Blunt)", fight);        // the enraged creature hits twice as hard
         }
 
-        // Job 17: a wave puts meteors in flight; each lands 1.15 s after it was sent.
+        // A wave puts meteors in flight; each lands 1.15 s after it was sent.
         [Fact]
         public void MeteorShowerImpactsLandAfterTheirFlight()
         {
@@ -77,7 +77,7 @@ namespace WorldCataclysms.Tests
             Assert.InRange(Time.time - sent, 1.1f, 1.25f);
         }
 
-        // Jobs 18 and 25 (shelter): the temperature falls; a roof alone is no shelter from a blizzard, a fire under it is.
+        // The temperature falls; a roof alone is no shelter from a blizzard, a fire under it is.
         [Fact]
         public void BlizzardChillsAndNeedsRoofAndFire()
         {
@@ -89,7 +89,7 @@ namespace WorldCataclysms.Tests
             Assert.Contains("Refugio=True", host.Line("fire on", "wait 2", "wc exposure"));
         }
 
-        // Jobs 19 and 25 (Wisp): thirst and bad air in the dust; a Demister mitigates without sheltering.
+        // Thirst and bad air in the dust; a Demister mitigates without sheltering.
         [Fact]
         public void DustStormDriesAndWispMitigates()
         {
@@ -105,7 +105,7 @@ namespace WorldCataclysms.Tests
             Assert.Contains("protección=MITIGADO (WISP)", wisp);
         }
 
-        // Job 23: tamed creatures drained down to a quarter, wild ones alerted and hostile to the player.
+        // Tamed creatures drained down to a quarter, wild ones alerted and hostile to the player.
         [Fact]
         public void CreaturesRespondToTheEvent()
         {
@@ -120,7 +120,7 @@ namespace WorldCataclysms.Tests
             Assert.Equal(25f, tame.GetHealth(), 1);
         }
 
-        // Job 28: death during an event gives the protection message and no event damage for its seconds.
+        // Death during an event gives the protection message and no event damage for its seconds.
         [Fact]
         public void RespawnProtectionBlocksEventDamage()
         {

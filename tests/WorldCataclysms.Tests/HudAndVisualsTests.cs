@@ -24,7 +24,7 @@ namespace WorldCataclysms.Tests
         private static int PerfVisuals(ModFixture host) =>
             int.Parse(Regex.Match(host.Line("wc perf"), @"visuales=(\d+)").Groups[1].Value);
 
-        // Job 29: the event's status icon counts down (warning, then mm:ss) with its tooltip; a debuff row
+        // The event's status icon counts down (warning, then mm:ss) with its tooltip; a debuff row
         // shows under it once the player's air crosses its limit; both go when the event stops.
         [Fact]
         public void StatusIconCountsDownWithTooltipAndDebuffRows()
@@ -48,7 +48,7 @@ namespace WorldCataclysms.Tests
             Assert.DoesNotContain("[HUD]", host.Line("wc stop", "wait 1", "hud"));
         }
 
-        // Job 30: the compact status list stays hidden by default and shows its rows (counted by `wc perf`)
+        // The compact status list stays hidden by default and shows its rows (counted by `wc perf`)
         // once `[HUD] Visible = true` is in the config file.
         [Fact]
         public void CompactHudListShowsWhenVisibleInConfig()
@@ -69,7 +69,7 @@ namespace WorldCataclysms.Tests
             Assert.DoesNotContain("[HUD] Status", host.Line("wc stop", "wait 1", "hud"));
         }
 
-        // Job 31: warning rings then bolts in a thunderstorm, meteors (inert copies of the game's projectile),
+        // Warning rings then bolts in a thunderstorm, meteors (inert copies of the game's projectile),
         // the aurora's two bands, and the dust particles in Plains (not in Mountain); `wc perf` counts
         // the live bolts and meteors.
         [Fact]

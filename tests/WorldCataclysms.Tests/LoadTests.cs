@@ -8,7 +8,7 @@ namespace WorldCataclysms.Tests
 {
     public class LoadTests
     {
-        // Job 1: the plug-in loads as BepInEx loads it, answers `wc events` and unpatches on unload.
+        // The plug-in loads as BepInEx loads it, answers `wc events` and unpatches on unload.
         [Fact]
         public void PluginLoadsRegistersAndUnloads()
         {

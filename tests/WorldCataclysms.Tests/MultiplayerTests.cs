@@ -84,7 +84,7 @@ namespace WorldCataclysms.Tests
         private static int Replies(string output, string start) => output.Split('\n').Count(l => l.StartsWith(start, StringComparison.Ordinal));
 
         [Fact]
-        public void Job32_ClientFollowsServerStateAndHazardsThenWatchdogReleasesIt()
+        public void ClientFollowsServerStateAndHazardsThenWatchdogReleasesIt()
         {
             int port = FreePort();
             using var server = new ModFixture("--port", port.ToString());
@@ -107,7 +107,7 @@ namespace WorldCataclysms.Tests
         }
 
         [Fact]
-        public void Job33_RemoteCommandsNeedAdminForStartAndOnePerSecond()
+        public void RemoteCommandsNeedAdminForStartAndOnePerSecond()
         {
             int port = FreePort();
             using var server = new ModFixture("--port", port.ToString(), "--admin", "Bob");
@@ -168,7 +168,7 @@ namespace WorldCataclysms.Tests
         }
 
         [Fact]
-        public void Job34_JoinRefusesAClientWithoutThePluginOrWithAnotherVersion()
+        public void JoinRefusesAClientWithoutThePluginOrWithAnotherVersion()
         {
             using var server = new ModFixture("--port", FreePort().ToString());
             foreach (var (name, mods, reason) in new[] {

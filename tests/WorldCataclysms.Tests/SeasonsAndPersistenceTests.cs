@@ -13,13 +13,13 @@ using Biome = Heightmap.Biome;
 
 namespace WorldCataclysms.Tests
 {
-    // Jobs 2, 26, 27, 35 and 37, and the rules under them: config migration, day scaling, seasons and regions.
+    // Config migration, day scaling, seasons, regions and restarts, and the rules under them.
     public class SeasonsAndPersistenceTests
     {
         private static void Edit(string file, string pattern, string replacement) =>
             File.WriteAllText(file, Regex.Replace(File.ReadAllText(file), pattern, replacement, RegexOptions.Multiline));
 
-        // Job 2: a fresh file runs every migration to version 4; a file at version 1 or 2 migrates again on
+        // A fresh file runs every migration to version 4; a file at version 1 or 2 migrates again on
         // the next start; a live change of WispMitigationPercent reaches ProtectionRules.
         [Fact]
         public void ConfigFileMigratesAndFollowsLiveChanges()
@@ -64,7 +64,7 @@ namespace WorldCataclysms.Tests
             return host.Output.Substring(before);
         }
 
-        // Job 26: the season comes from exactly one of the configured global keys.
+        // The season comes from exactly one of the configured global keys.
         [Fact]
         public void SeasonFromGlobalKeys()
         {
@@ -79,7 +79,7 @@ namespace WorldCataclysms.Tests
             Assert.Contains("estación=Unknown", host.Line("wc status"));
         }
 
-        // Job 27: the world's day scales the duration `wc start` reports and the timeline keeps; off, the
+        // The world's day scales the duration `wc start` reports and the timeline keeps; off, the
         // event's own configured duration applies.
         [Fact]
         public void DayScalesDurationAndIntensity()
@@ -129,7 +129,7 @@ namespace WorldCataclysms.Tests
             Assert.All(events, e => Assert.False(RegionalEventRules.Applies(e.Type, Biome.None)));
         }
 
-        // Job 35: after a restart on the same data folder the running event, the schedule and the history come back.
+        // After a restart on the same data folder the running event, the schedule and the history come back.
         [Fact]
         public void RestartRestoresEventAndSchedule()
         {
@@ -148,7 +148,7 @@ namespace WorldCataclysms.Tests
             Assert.Contains("ninguno / Idle; fase=0s; próximo ciclo=2700s", host.Line("wc status"));
         }
 
-        // Job 37: leaving the world resets the session (PhaseChanged hears Idle, `wc` needs a world);
+        // Leaving the world resets the session (PhaseChanged hears Idle, `wc` needs a world);
         // closing the game unloads the plug-in and its patches.
         [Fact]
         public void LeavingResetsAndQuitUnpatches()

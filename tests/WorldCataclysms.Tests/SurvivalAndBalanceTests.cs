@@ -7,13 +7,13 @@ using Xunit;
 
 namespace WorldCataclysms.Tests
 {
-    // Jobs 20, 21, 22 and 36's ExposureUpdated, then the survival and balance rules they rest on.
+    // The survival values, the event balance, rehydration and ExposureUpdated, then the survival and balance rules they rest on.
     public class SurvivalAndBalanceTests
     {
         private static float Number(string output, string key) =>
             float.Parse(Regex.Match(output, key + @"[= ](-?[\d.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
 
-        // Job 20: the values move toward the event's targets and are saved per world and player when the game closes.
+        // The values move toward the event's targets and are saved per world and player when the game closes.
         [Fact]
         public void SurvivalValuesMoveAndAreSaved()
         {
@@ -29,7 +29,7 @@ namespace WorldCataclysms.Tests
             Assert.Equal(temperature, UnityEngine.PlayerPrefs.GetFloat(key + "_Temperature", -1f), 0);
         }
 
-        // Job 21: maxima, carry weight and speed change during an event; the player's own hits are weaker.
+        // Maxima, carry weight and speed change during an event; the player's own hits are weaker.
         [Fact]
         public void EventBalanceChangesThePlayer()
         {
@@ -49,7 +49,7 @@ namespace WorldCataclysms.Tests
             Assert.InRange(stamina - host.World.Player.GetStamina(), 10.5f, 13f);
         }
 
-        // Job 22: eating or drinking gives 15 hydration back.
+        // Eating or drinking gives 15 hydration back.
         [Fact]
         public void EatingRehydrates()
         {
@@ -60,7 +60,7 @@ namespace WorldCataclysms.Tests
             Assert.InRange(SurvivalManager.Current.Hydration - dry, 14f, 15.1f);
         }
 
-        // Job 36: a subscriber to ExposureUpdated hears a sample each second; a throwing one is logged and the others still run.
+        // A subscriber to ExposureUpdated hears a sample each second; a throwing one is logged and the others still run.
         [Fact]
         public void ExposureUpdatedReachesSubscribers()
         {

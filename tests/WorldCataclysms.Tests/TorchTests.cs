@@ -6,13 +6,13 @@ using Xunit;
 
 namespace WorldCataclysms.Tests
 {
-    // Jobs 24, 25: the apex torches, protection; then the protection and repair rules.
+    // The apex torches, protection; then the protection and repair rules.
     public class TorchTests
     {
         private static ItemDrop.ItemData Item(ModFixture host, string prefab) =>
             host.World.Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == prefab);
 
-        // Job 24: eight torches and their recipes; crafting takes the materials; upgrades to quality 4; a worn one is repaired.
+        // Eight torches and their recipes; crafting takes the materials; upgrades to quality 4; a worn one is repaired.
         [Fact]
         public void ApexTorchesAreRegisteredCraftedUpgradedAndRepaired()
         {
@@ -41,7 +41,7 @@ namespace WorldCataclysms.Tests
             Assert.Matches(@"\[Repair\] WC_Torch_Plains repaired, durability 3395[.\d]* -> 3400", output);
         }
 
-        // Job 25: the event's apex torch protects fully and lifts the penalties; a Wisp mitigates.
+        // The event's apex torch protects fully and lifts the penalties; a Wisp mitigates.
         [Fact]
         public void EquippedTorchesProtectDuringTheirEvent()
         {
