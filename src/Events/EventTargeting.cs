@@ -265,7 +265,7 @@ internal static class EventTargeting
 
     /// <summary>
     /// Samples terrain 90 units out in 16 directions 22.5 degrees apart and takes the lowest as the
-    /// way to the sea; lowestDistance holds that height and starts at float.MaxValue, so the first
+    /// way to the sea; lowestHeight holds that height and starts at float.MaxValue, so the first
     /// sample is always kept.
     /// </summary>
     public static bool TryOceanToLandDirection(Vector3 coast, out Vector3 direction)
@@ -277,7 +277,7 @@ internal static class EventTargeting
         }
 
         var water = ZoneSystem.instance.m_waterLevel;
-        var lowestDistance = float.MaxValue;
+        var lowestHeight = float.MaxValue;
         var bestSeaDirection = Vector3.zero;
 
         for (var i = 0; i < 16; i++)
@@ -286,18 +286,18 @@ internal static class EventTargeting
             var candidate = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
             var sample = coast + candidate * 90f;
             var height = WorldGenerator.instance.GetHeight(sample);
-            if (height >= lowestDistance)
+            if (height >= lowestHeight)
             {
                 continue;
             }
 
-            lowestDistance = height;
+            lowestHeight = height;
             bestSeaDirection = candidate;
         }
 
         // Fails unless the lowest sample is at least 2 below water; with water at 30, a low of 27
         // succeeds and 29 fails. The result points back from the sea toward land.
-        if (bestSeaDirection.sqrMagnitude < 0.1f || lowestDistance > water - 2f)
+        if (bestSeaDirection.sqrMagnitude < 0.1f || lowestHeight > water - 2f)
         {
             return false;
         }
