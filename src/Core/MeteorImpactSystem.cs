@@ -35,7 +35,7 @@ namespace WorldCataclysms.Core {
         PushForce = pushForce, Shelter = shelter
       });
       // Above 16 entries the oldest is dropped, so the newest impact is always queued.
-      if (Pending.Count > 16) Pending.RemoveAt(0);
+      if (Pending.Count > MeteorPresentationRules.MaxPendingImpacts) Pending.RemoveAt(0);
     }
 
     internal static void Tick() {
