@@ -263,12 +263,11 @@ internal static class StrikeDamage
             // reduction below.
             if (ev != null && CataclysmItems.HasApexProtection(ev.EventType, player, out apexProtected))
                 return;
-            float vitaScale = ProtectionRules.PartialFactor(CataclysmItems.HasWispProtection(player), apexProtected);
-            float impactIntensity = CataclysmDayScaling.GetDayIntensity();
-            damage = EventBalanceRules.Impact(ev != null ? ev.EventType : (WorldEventType)(-1), damage, player.GetMaxHealth(), impactIntensity, vitaScale);
+            float mitigation = ProtectionRules.PartialFactor(CataclysmItems.HasWispProtection(player), apexProtected);
+            damage = EventBalanceRules.Impact(ev != null ? ev.EventType : (WorldEventType)(-1), damage, player.GetMaxHealth(), CataclysmDayScaling.GetDayIntensity(), mitigation);
             // A partial protection factor below 1 also weakens the push in the same proportion.
-            if (vitaScale < 1)
-                pushForce *= vitaScale;
+            if (mitigation < 1)
+                pushForce *= mitigation;
         }
         else
         {
