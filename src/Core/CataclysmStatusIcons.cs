@@ -488,9 +488,9 @@ namespace WorldCataclysms.Core
                 // becomes 126 and shows as "! 126s" during a warning or "02:06" while active. The
                 // minutes field widens past two digits above 99 minutes.
                 int total = Mathf.CeilToInt(mgr.RemainingSeconds);
-                int text_minutes = total / 60;
-                int text_seconds = total % 60;
-                string main = mgr.Phase == EventPhase.Warning ? $"! {total}s" : $"{text_minutes:00}:{text_seconds:00}";
+                int minutes = total / 60;
+                int seconds = total % 60;
+                string main = mgr.Phase == EventPhase.Warning ? $"! {total}s" : $"{minutes:00}:{seconds:00}";
 
                 eventEffect.m_name = EventTitle(mgr.EventType);
                 eventEffect.m_icon = GetEventSprite(mgr.EventType);
