@@ -204,8 +204,7 @@ namespace WorldCataclysms.Core
                         float ny = dy / innerR;
                         if (DrawGlyph(glyph, nx, ny, out float strength, out bool useAccent))
                         {
-                            Color g = useAccent ? accent : primary;
-                            c = Color.Lerp(c, g, Mathf.Clamp01(strength));
+                            c = Color.Lerp(c, useAccent ? accent : primary, Mathf.Clamp01(strength));
                         }
                     }
 
