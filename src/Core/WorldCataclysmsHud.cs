@@ -158,11 +158,11 @@ namespace WorldCataclysms.Core
         private void Refresh(WorldEventManager manager)
         {
             lines.Clear(); rowSprites.Clear();
-            Player owner = Player.m_localPlayer;
-            if (owner != null && RespawnProtection.IsProtected(owner))
+            Player player = Player.m_localPlayer;
+            if (player != null && RespawnProtection.IsProtected(player))
             {
                 // Seconds are rounded up, so the last partial second still reads 1s.
-                AddRow($"🛡️ Escudo del Renacido: INMUNE ({Mathf.CeilToInt(RespawnProtection.RemainingSeconds(owner))}s)", CataclysmStatusIcons.GetRespawnGraceSprite());
+                AddRow($"🛡️ Escudo del Renacido: INMUNE ({Mathf.CeilToInt(RespawnProtection.RemainingSeconds(player))}s)", CataclysmStatusIcons.GetRespawnGraceSprite());
             }
             // Without a survival sample, only the respawn shield row (if any) appears.
             ExposureSample sample = SurvivalManager.Current; if (sample == null) return;
@@ -183,7 +183,7 @@ namespace WorldCataclysms.Core
                 CataclysmStatusIcons.GetPenaltySprite(sample.Penalty, extreme));
             // A penalty row appears only when the penalty doesn't begin with "Ninguna".
             if (sample.Penalty != "Ninguna" && !sample.Penalty.StartsWith("Ninguna")) AddRow("▲ " + sample.Penalty, CataclysmStatusIcons.GetPenaltySprite(sample.Penalty, false));
-            string balance = CataclysmStatBalance.BuildCompactStatsLine(owner);
+            string balance = CataclysmStatBalance.BuildCompactStatsLine(player);
             if (!string.IsNullOrEmpty(balance))
                 AddRow("⚔ " + balance, CataclysmStatusIcons.GetPenaltySprite(sample.Penalty, extreme));
             // Temperature is listed only outside the 35–75 band; for example, 30.6 reads as 31%.
