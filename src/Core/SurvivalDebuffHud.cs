@@ -31,7 +31,7 @@ internal static class SurvivalDebuffHud
     internal static void Update(List<StatusEffect> effects, List<RectTransform> widgets)
     {
         WorldEventManager ev = WorldEventManager.Instance;
-        ExposureSample value = SurvivalManager.Current;
+        ExposureSample sample = SurvivalManager.Current;
         Player player = Player.m_localPlayer;
         RectTransform eventWidget = null;
         if (ev != null && ev.Phase == EventPhase.Active && player != null && !player.IsDead() && !player.InIntro()
@@ -47,7 +47,7 @@ internal static class SurvivalDebuffHud
             }
         }
         // A sample that belongs to another player is treated as missing.
-        if (eventWidget == null || value == null || value.Player != player)
+        if (eventWidget == null || sample == null || sample.Player != player)
         {
             if (panel != null)
                 panel.SetActive(false);
@@ -56,8 +56,8 @@ internal static class SurvivalDebuffHud
         }
         // Respawn protection, apex gear, or a magical aurora that affects the player are passed as
         // the protection flag together with the three exposure readings.
-        SurvivalDebuff active = SurvivalIndicators.Active(RespawnProtection.IsProtected(player) || value.ApexProtected || (ev.EventType == WorldEventType.MagicalAurora && RegionalEventRules.Affects(ev.EventType, player)),
-            value.Temperature, value.Hydration, value.AirQuality);
+        SurvivalDebuff active = SurvivalIndicators.Active(RespawnProtection.IsProtected(player) || sample.ApexProtected || (ev.EventType == WorldEventType.MagicalAurora && RegionalEventRules.Affects(ev.EventType, player)),
+            sample.Temperature, sample.Hydration, sample.AirQuality);
         if (active == 0)
         {
             if (panel != null)
@@ -74,15 +74,15 @@ internal static class SurvivalDebuffHud
         panel.SetActive(true);
         // Checks reference identity, not values, so the labels refresh only when SurvivalManager
         // publishes a new sample object.
-        if (ReferenceEquals(lastSample, value))
+        if (ReferenceEquals(lastSample, sample))
             return;
-        lastSample = value; int shown = 0;
+        lastSample = sample; int shown = 0;
         for (int i = 0; i < kinds.Length; ++i)
         {
             bool has = (active & kinds[i]) != 0; rows[i].SetActive(has);
             // Visible rows are stacked 30 units apart in kind order. Example: if Cold and Thirst
             // are active, Cold sits at y 0 and Thirst at y -30.
-            if (has) { rows[i].GetComponent<RectTransform>().anchoredPosition = new Vector2(0f, -shown++ * 30f); labels[i].text = SurvivalIndicators.Name(kinds[i], value.Temperature, value.Hydration, value.AirQuality); }
+            if (has) { rows[i].GetComponent<RectTransform>().anchoredPosition = new Vector2(0f, -shown++ * 30f); labels[i].text = SurvivalIndicators.Name(kinds[i], sample.Temperature, sample.Hydration, sample.AirQuality); }
         }
     }
     private static void Build(RectTransform eventWidget)
@@ -103,11 +103,11 @@ internal static class SurvivalDebuffHud
             rows[i] = new GameObject("WC_Debuff_" + kinds[i], typeof(RectTransform));
             RectTransform row = rows[i].GetComponent<RectTransform>(); row.SetParent(root, false);
             row.anchorMin = row.anchorMax = new Vector2(0f, 1f); row.pivot = new Vector2(0f, 1f); row.sizeDelta = new Vector2(root.sizeDelta.x, 28f);
-            GameObject icon = new("Icon", typeof(RectTransform), typeof(Image)); RectTransform bg = icon.GetComponent<RectTransform>(); bg.SetParent(row, false);
-            bg.anchorMin = bg.anchorMax = new Vector2(0f, 1f); bg.pivot = new Vector2(0f, 1f); bg.sizeDelta = new Vector2(26f, 26f);
+            GameObject icon = new("Icon", typeof(RectTransform), typeof(Image)); RectTransform iconRect = icon.GetComponent<RectTransform>(); iconRect.SetParent(row, false);
+            iconRect.anchorMin = iconRect.anchorMax = new Vector2(0f, 1f); iconRect.pivot = new Vector2(0f, 1f); iconRect.sizeDelta = new Vector2(26f, 26f);
             Image image = icon.GetComponent<Image>(); image.raycastTarget = false; image.sprite = CataclysmStatusIcons.GetPenaltySprite(sprites[i], false);
-            GameObject label = new("Label", typeof(RectTransform), typeof(TextMeshProUGUI)); RectTransform text = label.GetComponent<RectTransform>(); text.SetParent(row, false);
-            text.anchorMin = text.anchorMax = new Vector2(0f, 1f); text.pivot = new Vector2(0f, 1f); text.anchoredPosition = new Vector2(32f, 0f); text.sizeDelta = new Vector2(root.sizeDelta.x - 32f, 28f);
+            GameObject label = new("Label", typeof(RectTransform), typeof(TextMeshProUGUI)); RectTransform labelRect = label.GetComponent<RectTransform>(); labelRect.SetParent(row, false);
+            labelRect.anchorMin = labelRect.anchorMax = new Vector2(0f, 1f); labelRect.pivot = new Vector2(0f, 1f); labelRect.anchoredPosition = new Vector2(32f, 0f); labelRect.sizeDelta = new Vector2(root.sizeDelta.x - 32f, 28f);
             TextMeshProUGUI tmp = label.GetComponent<TextMeshProUGUI>(); if (source != null) tmp.font = source.font; tmp.fontSize = 14f; tmp.color = new Color(1f, .74f, .4f);
             tmp.alignment = TextAlignmentOptions.MidlineLeft; tmp.raycastTarget = false; tmp.textWrappingMode = TextWrappingModes.NoWrap; labels[i] = tmp;
         }
