@@ -117,10 +117,10 @@ internal sealed class AuroraVisual : MonoBehaviour
             // Across 28 points x runs from -67.5 to 67.5 in steps of 5, height waves between 33
             // and 43 over time, and z sways 12 to either side, with phase 9 offsetting the second
             // band.
-            var normalized = (i - (line.positionCount - 1) / 2f) * 5f;
+            var x = (i - (line.positionCount - 1) / 2f) * 5f;
             var y = 38f + Mathf.Sin(Time.unscaledTime * 0.5f + i * 0.42f + phase) * 5f;
             var z = Mathf.Sin(i * 0.23f + phase) * 12f;
-            line.SetPosition(i, center + new Vector3(normalized, y, z));
+            line.SetPosition(i, center + new Vector3(x, y, z));
         }
     }
 
