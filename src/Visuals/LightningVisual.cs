@@ -60,8 +60,8 @@ namespace WorldCataclysms.Visuals
                     // on x and z.
                     float height = index * 4f;
                     float x = index == 0 ? 0f : (float)(random.NextDouble() - 0.5) * 6f;
-                    float y = index == 0 ? 0f : (float)(random.NextDouble() - 0.5) * 6f;
-                    line.SetPosition(index, position + new Vector3(x, height, y));
+                    float z = index == 0 ? 0f : (float)(random.NextDouble() - 0.5) * 6f;
+                    line.SetPosition(index, position + new Vector3(x, height, z));
                 }
             }
 
