@@ -148,12 +148,12 @@ namespace WorldCataclysms.Visuals
             private void Update()
             {
                 age += Time.unscaledDeltaTime;
-                float groundY = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : origin.y;
+                float waterLevel = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : origin.y;
                 // The crest starts 38 m behind the origin and moves at 20 m/s. It passes the
                 // origin at 1.9 s and is 142 m past it at 9 s, with its height pinned to the water
                 // level.
                 transform.position = origin - direction * 38f + direction * (20f * age);
-                transform.position = new Vector3(transform.position.x, groundY, transform.position.z);
+                transform.position = new Vector3(transform.position.x, waterLevel, transform.position.z);
                 float life = Mathf.Clamp01(age / 9f);
                 // Height follows a sine curve, peaking at 22 m at 4.5 s and falling back to 0 at 9
                 // s of unscaled time, after which the object is destroyed.
