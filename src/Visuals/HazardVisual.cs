@@ -229,7 +229,7 @@ namespace WorldCataclysms.Visuals
                     // MeteorPresentationRules.Fraction. A vertical term that is zero at both ends
                     // is added; it is largest at t = 0.5, where it equals about 0.165 times
                     // gravity.
-                    transform.position = Vector3.Lerp(start, end, t) + Vector3.up * (.5f * gravity * 1.15f * 1.15f * t * (1f - t));
+                    transform.position = Vector3.Lerp(start, end, t) + Vector3.up * (.5f * gravity * MeteorPresentationRules.FlightSeconds * MeteorPresentationRules.FlightSeconds * t * (1f - t));
 
                     // The impact happens once: the projectile is hidden and impact objects are
                     // created at the end point.
