@@ -155,7 +155,7 @@ namespace WorldCataclysms.Core
                 ResetSession();
                 network = ZNet.instance;
                 epoch = Guid.NewGuid().ToString("N");
-                nextScheduledEvent = Time.realtimeSinceStartup + 2700;
+                nextScheduledEvent = Time.realtimeSinceStartup + ModConfig.AutomaticEventIntervalSeconds;
                 if (network.IsServer()) LoadPersistentState();
             }
             // Runs every frame so peers that join or leave are noticed without a separate
@@ -190,7 +190,7 @@ namespace WorldCataclysms.Core
                 // Stopping restarts the full 2700-second cycle from now and drops any pending
                 // manual reset.
                 manualScheduleReset = false;
-                nextScheduledEvent = now + 2700;
+                nextScheduledEvent = now + ModConfig.AutomaticEventIntervalSeconds;
                 PublishState();
             }
             // A transition reported by Advance is published at once, rather than waiting for the
@@ -202,7 +202,7 @@ namespace WorldCataclysms.Core
                 if (timeline.Phase == EventPhase.Active) active?.BeginServer(now);
                 else if (timeline.Phase == EventPhase.Idle && manualScheduleReset)
                 {
-                    nextScheduledEvent = now + 2700;
+                    nextScheduledEvent = now + ModConfig.AutomaticEventIntervalSeconds;
                     manualScheduleReset = false;
                 }
                 PublishState();
@@ -369,7 +369,7 @@ namespace WorldCataclysms.Core
             {
                 if (!timeline.Stop(Time.realtimeSinceStartup)) return "No hay evento ni aviso activo.";
                 manualScheduleReset = false;
-                nextScheduledEvent = Time.realtimeSinceStartup + 2700; PublishState();
+                nextScheduledEvent = Time.realtimeSinceStartup + ModConfig.AutomaticEventIntervalSeconds; PublishState();
                 return "Evento detenido; nuevo ciclo automático iniciado.";
             }
             // Stop still works when the mod is disabled; only start is blocked.
@@ -401,7 +401,7 @@ namespace WorldCataclysms.Core
             // configured values either way.
             StartEvent(events.First(e => e.Type == type), true);
             float dur = CataclysmDayScaling.GetScaledDuration(type);
-            return $"{type}: aviso fijo {60f:F0}s, duración {dur:F0}s ({CataclysmDayScaling.GetDayBadge()}).";
+            return $"{type}: aviso fijo {ModConfig.WarningSeconds:F0}s, duración {dur:F0}s ({CataclysmDayScaling.GetDayBadge()}).";
         }
 
         /// <summary>
@@ -412,8 +412,8 @@ namespace WorldCataclysms.Core
         private void StartEvent(WorldEventBase evt, bool manual)
         {
             float dur = CataclysmDayScaling.GetScaledDuration(evt.Type);
-            if (!timeline.Start(Time.realtimeSinceStartup, 60f, dur)) return;
-            nextScheduledEvent = Time.realtimeSinceStartup + 2700; manualScheduleReset = manual;
+            if (!timeline.Start(Time.realtimeSinceStartup, ModConfig.WarningSeconds, dur)) return;
+            nextScheduledEvent = Time.realtimeSinceStartup + ModConfig.AutomaticEventIntervalSeconds; manualScheduleReset = manual;
             active = evt; recentEvents.Enqueue(evt.Type); while (recentEvents.Count > 3) recentEvents.Dequeue();
             if (timeline.Phase == EventPhase.Active) evt.BeginServer(Time.realtimeSinceStartup);
             PublishState();
@@ -557,7 +557,7 @@ namespace WorldCataclysms.Core
             strikeSequence = Mathf.Max(0, PlayerPrefs.GetInt(PersistenceKey("StrikeSequence"), 0));
             manualScheduleReset = PlayerPrefs.GetInt(PersistenceKey("ManualScheduleReset"), 0) != 0;
             // Without a saved value, the normal 2700-second wait applies.
-            nextScheduledEvent = Time.realtimeSinceStartup + PlayerPrefs.GetFloat(PersistenceKey("NextEvent"), 2700);
+            nextScheduledEvent = Time.realtimeSinceStartup + PlayerPrefs.GetFloat(PersistenceKey("NextEvent"), ModConfig.AutomaticEventIntervalSeconds);
             // Nothing was running, so the timeline stays as ResetSession left it.
             if (phase == EventPhase.Idle) return;
             var type = (WorldEventType)PlayerPrefs.GetInt(PersistenceKey("Type"), 0);
@@ -575,7 +575,7 @@ namespace WorldCataclysms.Core
                 PlayerPrefs.SetFloat(PersistenceKey("Remaining"), 0);
                 PlayerPrefs.Save();
                 manualScheduleReset = false;
-                nextScheduledEvent = Time.realtimeSinceStartup + 2700;
+                nextScheduledEvent = Time.realtimeSinceStartup + ModConfig.AutomaticEventIntervalSeconds;
                 PublishState();
                 return;
             }
