@@ -360,7 +360,7 @@ namespace WorldCataclysms.Core
             string action = parts.Length == 0 ? "status" : parts[0].ToLowerInvariant();
             if (action == "status" || action == "schedule")
                 return string.Format("WorldCataclysms {0}: {1} / {2}; fase={3:F0}s; próximo ciclo={4:F0}s; estación={5}; ambiente={6}",
-                    "1.3.50", timeline.Phase != EventPhase.Idle ? active?.Type.ToString() : "ninguno",
+                    Plugin.PluginVersion, timeline.Phase != EventPhase.Idle ? active?.Type.ToString() : "ninguno",
                     timeline.Phase, timeline.Remaining(Time.realtimeSinceStartup), SecondsUntilNextEvent,
                     SeasonalityAdapter.GetCurrentSeason(), EnvironmentFor(active?.Type));
             if (action != "start" && action != "stop") return "Uso: wc status | wc schedule | wc perf | wc start <evento> | wc stop";
