@@ -429,35 +429,35 @@ namespace WorldCataclysms.Core
         {
             float weight = ModConfig.Events[evt.Type].Weight.Value;
             if (recentEvents.Contains(evt.Type)) weight *= 0.35f;
-            Biome pb = Heightmap.Biome.Meadows;
+            Biome biome = Heightmap.Biome.Meadows;
             var zdos = ZNet.instance != null ? ZNet.instance.GetAllCharacterZDOS() : null;
             if (zdos != null && zdos.Count > 0 && WorldGenerator.instance != null)
             {
-                pb = WorldGenerator.instance.GetBiome(zdos[0].GetPosition());
+                biome = WorldGenerator.instance.GetBiome(zdos[0].GetPosition());
             }
-            if (pb == Heightmap.Biome.Meadows) {
+            if (biome == Heightmap.Biome.Meadows) {
                 if (evt.Type == WorldEventType.Thunderstorm) weight *= 0.8f;
                 if (evt.Type == WorldEventType.ToxicFog || evt.Type == WorldEventType.MagicalAurora) weight *= 1.3f;
             }
-            else if (pb == Heightmap.Biome.Swamp) {
+            else if (biome == Heightmap.Biome.Swamp) {
                 if (evt.Type == WorldEventType.ToxicFog) weight *= 1.6f;
             }
             // Blizzard en Mountain: weight = 0f excluye el bioma por completo
-            if (pb == Heightmap.Biome.Mountain) {
+            if (biome == Heightmap.Biome.Mountain) {
                 // Setting zero, instead of multiplying, also cancels the recent-history factor for
                 // Blizzard.
                 if (evt.Type == WorldEventType.Blizzard) weight = 0f;
                 if (evt.Type == WorldEventType.MagicalAurora) weight *= 1.5f;
             }
-            else if (pb == Heightmap.Biome.Plains) {
+            else if (biome == Heightmap.Biome.Plains) {
                 if (evt.Type == WorldEventType.DustStorm || evt.Type == WorldEventType.MeteorShower) {
                     weight *= 1.4f;
                 }
             }
-            else if (pb == Heightmap.Biome.AshLands) {
+            else if (biome == Heightmap.Biome.AshLands) {
                 if (evt.Type == WorldEventType.MeteorShower) weight *= 2.0f;
             }
-            else if (pb == Heightmap.Biome.DeepNorth) {
+            else if (biome == Heightmap.Biome.DeepNorth) {
                 if (evt.Type == WorldEventType.Blizzard || evt.Type == WorldEventType.MagicalAurora) weight *= 1.8f;
             }
             return weight;
