@@ -751,10 +751,10 @@ namespace WorldCataclysms.Core
             HazardDamageType damageType = DamageType(type);
             if (global)
             {
-                bool nature2 = type == WorldEventType.ToxicFog ||
+                bool noPlayerDamage = type == WorldEventType.ToxicFog ||
                                type == WorldEventType.Blizzard;
                 StrikeDamage.ApplyGlobalCharacters(dir, damageType,
-                    nature2 ? 0f : playerDamage, creatureDamage, force, shelterProtects);
+                    noPlayerDamage ? 0f : playerDamage, creatureDamage, force, shelterProtects);
             }
             else StrikeDamage.ApplyArea(pos, dir, radius, damageType, playerDamage, creatureDamage, nature, structure, force, shelterProtects, null);
             if (!ZNet.instance.IsDedicated()) HazardVisual.Show(type, pos, dir, sequence);
