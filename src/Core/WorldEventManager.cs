@@ -728,9 +728,8 @@ namespace WorldCataclysms.Core
         /// </summary>
         private void ApplyHazard(ZPackage p)
         {
-            // This local epoch hides the field and holds the sender's session id for the gate
-            // check.
-            string epoch = p.ReadString(); int sequence = p.ReadInt();
+            // Holds the sender's session id for the gate check.
+            string sessionEpoch = p.ReadString(); int sequence = p.ReadInt();
             var type = (WorldEventType)p.ReadInt();
             Vector3 pos = p.ReadVector3(), dir = p.ReadVector3();
             bool global = p.ReadBool();
@@ -738,7 +737,7 @@ namespace WorldCataclysms.Core
             float nature = p.ReadSingle(), structure = p.ReadSingle(), force = p.ReadSingle();
             bool shelterProtects = p.ReadBool();
             p.ReadBool();
-            if (!strikeGate.Accept(epoch, sequence)) return;
+            if (!strikeGate.Accept(sessionEpoch, sequence)) return;
             if (type == WorldEventType.Thunderstorm && !global)
             { LightningImpactSystem.Schedule(pos, dir, radius, playerDamage, creatureDamage, nature, structure, force, shelterProtects, sequence); return; }
             if (type == WorldEventType.MeteorShower)
