@@ -679,8 +679,7 @@ namespace WorldCataclysms.Core
                 return null;
             }
             if (string.IsNullOrWhiteSpace(EnvironmentName)) return null;
-            var environments = EnvMan.instance.m_environments;
-            if (environments.Any(e => e.m_name == EnvironmentName)) return EnvironmentName;
+            if (EnvMan.instance.m_environments.Any(e => e.m_name == EnvironmentName)) return EnvironmentName;
             if (!environmentWarned)
             {
                 environmentWarned = true;
