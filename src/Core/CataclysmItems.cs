@@ -471,7 +471,7 @@ namespace WorldCataclysms.Core
             // stable name hash.
             bool demister = se != null && se.HaveStatusEffect(DemisterHash);
             // For Aurora, Hurricane and Tsunami, a wisp never counts, whatever is equipped.
-            bool physicalWisp = type == WorldEventType.MagicalAurora || type == WorldEventType.Hurricane || type == WorldEventType.Tsunami;
+            bool wispExcluded = type == WorldEventType.MagicalAurora || type == WorldEventType.Hurricane || type == WorldEventType.Tsunami;
 
             string apexPrefab = GetApexPrefabFor(type);
             Inventory inv = player.GetInventory();
@@ -494,7 +494,7 @@ namespace WorldCataclysms.Core
                     s_cachedApexItem = item;
                 }
 
-                if (!physicalWisp && demister && IsWispItem(item))
+                if (!wispExcluded && demister && IsWispItem(item))
                 {
                     s_cachedHasWisp = s_cachedPartial = true;
                     s_cachedWispItem = item;
