@@ -58,9 +58,9 @@ namespace WorldCataclysms.Core
                 // For the aurora, strength beats the name list. Environments are ranked by the
                 // larger of their night and evening aurora intensity, so one at 0.6 night outranks
                 // one at 0.4 evening. If the top value is 0, the name-based source stays.
-                EnvSetup twilight = EnvMan.instance.m_environments.Where(e => e != null)
+                EnvSetup aurora = EnvMan.instance.m_environments.Where(e => e != null)
                     .OrderByDescending(e => Mathf.Max(e.m_auroraIntensityNight, e.m_auroraIntensityEvening)).FirstOrDefault();
-                if (twilight != null && Mathf.Max(twilight.m_auroraIntensityNight, twilight.m_auroraIntensityEvening) > 0f) source = twilight;
+                if (aurora != null && Mathf.Max(aurora.m_auroraIntensityNight, aurora.m_auroraIntensityEvening) > 0f) source = aurora;
             }
             // An empty environment list leaves source null, and then nothing is registered for
             // this type.
