@@ -470,8 +470,7 @@ namespace WorldCataclysms.Core
                 float sizeScale = CreatureResponseController.PhysicalSize(attacker) >= 5.0f
                     || attacker.GetMaxHealthBase() >= 300f
                     ? 1.28f : 1.15f;
-                float scaled = Mathf.Lerp(1.05f, sizeScale * 1.25f, Mathf.Clamp01(day * 0.7f));
-                hit.ApplyModifier(scaled);
+                hit.ApplyModifier(Mathf.Lerp(1.05f, sizeScale * 1.25f, Mathf.Clamp01(day * 0.7f)));
 
                 // Computed from physical damage that has already been scaled, then added as the
                 // event's element. For example, 50 physical damage at day 1 adds 6. Amounts of 0.5
