@@ -3,8 +3,8 @@
  * the HUD's status-effect update. On each call it finds the event's widget by effect name. It
  * hides the panel when there is no widget, no sample for the local player, or no active debuff. It
  * rebuilds the rows when the host widget changes, and rewrites row positions and labels only when
- * a new sample object arrives. The arrays rows, labels, kinds and sprites share the same index for
- * each debuff.
+ * a new sample object arrives. The arrays rows, labels, kinds and penaltyNames share the same index
+ * for each debuff.
  */
 namespace WorldCataclysms.Core;
 
@@ -21,7 +21,7 @@ internal static class SurvivalDebuffHud
     private static readonly GameObject[] rows = new GameObject[4];
     private static readonly TextMeshProUGUI[] labels = new TextMeshProUGUI[4];
     private static readonly SurvivalDebuff[] kinds = { SurvivalDebuff.Cold, SurvivalDebuff.Heat, SurvivalDebuff.Thirst, SurvivalDebuff.ToxicAir };
-    private static readonly string[] sprites = { "Hipotermia", "Sobrecalentamiento", "Deshidratación", "Aire tóxico" };
+    private static readonly string[] penaltyNames = { "Hipotermia", "Sobrecalentamiento", "Deshidratación", "Aire tóxico" };
     private static RectTransform host;
     private static GameObject panel;
     private static ExposureSample lastSample;
@@ -105,7 +105,7 @@ internal static class SurvivalDebuffHud
             row.anchorMin = row.anchorMax = new Vector2(0f, 1f); row.pivot = new Vector2(0f, 1f); row.sizeDelta = new Vector2(root.sizeDelta.x, 28f);
             GameObject icon = new("Icon", typeof(RectTransform), typeof(Image)); RectTransform iconRect = icon.GetComponent<RectTransform>(); iconRect.SetParent(row, false);
             iconRect.anchorMin = iconRect.anchorMax = new Vector2(0f, 1f); iconRect.pivot = new Vector2(0f, 1f); iconRect.sizeDelta = new Vector2(26f, 26f);
-            Image image = icon.GetComponent<Image>(); image.raycastTarget = false; image.sprite = CataclysmStatusIcons.GetPenaltySprite(sprites[i], false);
+            Image image = icon.GetComponent<Image>(); image.raycastTarget = false; image.sprite = CataclysmStatusIcons.GetPenaltySprite(penaltyNames[i], false);
             GameObject label = new("Label", typeof(RectTransform), typeof(TextMeshProUGUI)); RectTransform labelRect = label.GetComponent<RectTransform>(); labelRect.SetParent(row, false);
             labelRect.anchorMin = labelRect.anchorMax = new Vector2(0f, 1f); labelRect.pivot = new Vector2(0f, 1f); labelRect.anchoredPosition = new Vector2(32f, 0f); labelRect.sizeDelta = new Vector2(root.sizeDelta.x - 32f, 28f);
             TextMeshProUGUI tmp = label.GetComponent<TextMeshProUGUI>(); if (source != null) tmp.font = source.font; tmp.fontSize = 14f; tmp.color = new Color(1f, .74f, .4f);
