@@ -182,57 +182,57 @@ namespace WorldCataclysms.Survival
             // apexProtected false; the returned flag counts as full shelter, while the out value
             // only selects the milder targets and mitigation below.
             bool apexProtectedEvent=activeEvent&&CataclysmItems.HasApexProtection(manager.EventType,player,out apexProtected);
-            bool equippedWorldBannerProtection=regionalEventAffects&&CataclysmItems.HasWispProtection(player);
+            bool wispProtected=regionalEventAffects&&CataclysmItems.HasWispProtection(player);
             // A Wisp counts as Apex protection for every later check that reads apexProtected,
             // though not as shelter.
-            if(equippedWorldBannerProtection) apexProtected=true;
+            if(wispProtected) apexProtected=true;
             bool sheltered=respawnProtected||apexProtectedEvent||EventProtection.IsSheltered(player,manager.EventType);
             // While the player is exposed to an active non-aurora event the counter grows by 1 per
             // sample, or by the Wisp factor with a Wisp; otherwise it falls by 2, so 60 exposed
             // seconds wear off in 30.
-            exposureSeconds=activeEvent&&manager.EventType!=WorldEventType.MagicalAurora&&!sheltered?exposureSeconds+(equippedWorldBannerProtection?ProtectionRules.WispFactor:1f):Mathf.Max(0f,exposureSeconds-2f);
+            exposureSeconds=activeEvent&&manager.EventType!=WorldEventType.MagicalAurora&&!sheltered?exposureSeconds+(wispProtected?ProtectionRules.WispFactor:1f):Mathf.Max(0f,exposureSeconds-2f);
             if(manager.TemperatureEnabled){
                 // Respawn and Apex protection force 55 and the aurora 58; blizzard and meteor
                 // targets apply only when unsheltered, with Wisp targets milder than Apex ones and
                 // unprotected extremes of 0 and 100.
                 float target=BaseTemperature(player);if(respawnProtected || apexProtectedEvent)target=55f;
                 else if(activeEvent&&manager.EventType==WorldEventType.MagicalAurora)target=58f;
-                else if(!sheltered&&activeEvent&&manager.EventType==WorldEventType.Blizzard)target=equippedWorldBannerProtection?38f:apexProtected?25f:0f;
-                else if(!sheltered&&activeEvent&&manager.EventType==WorldEventType.MeteorShower)target=equippedWorldBannerProtection?68f:apexProtected?75f:100f;
+                else if(!sheltered&&activeEvent&&manager.EventType==WorldEventType.Blizzard)target=wispProtected?38f:apexProtected?25f:0f;
+                else if(!sheltered&&activeEvent&&manager.EventType==WorldEventType.MeteorShower)target=wispProtected?68f:apexProtected?75f:100f;
                 // Shelter or a nearby fire pulls the target up to 18 toward 58: a night mountain
                 // base of 2 becomes 20, and an unsheltered meteor target of 100 beside a fire
                 // becomes 82.
                 if(sheltered||StrikeDamage.IsNearFire(player))target=Mathf.MoveTowards(target,58f,18f);
-                else if(equippedWorldBannerProtection)target=Mathf.MoveTowards(target,55f,10f);
+                else if(wispProtected)target=Mathf.MoveTowards(target,55f,10f);
                 // The value moves at most 2.2 per sample under shelter, 1.35 in an active event
                 // (0.55 with a Wisp) and 0.55 otherwise, so a blizzard needs about 41 samples to
                 // pull 55 down to 0.
-                temperature=Mathf.MoveTowards(temperature,target,sheltered?2.2f:activeEvent?equippedWorldBannerProtection?0.55f:1.35f:0.55f);
+                temperature=Mathf.MoveTowards(temperature,target,sheltered?2.2f:activeEvent?wispProtected?0.55f:1.35f:0.55f);
             }else temperature=55f;
             if(manager.HydrationEnabled){
                 // Respawn, Apex and the aurora give a flat gain of 0.12; otherwise
                 // EventHydrationDelta gives 0.05 under shelter, nothing outside events, and a
                 // mitigated loss during one, such as 0.5 per sample in a dust storm at mitigation
                 // 1.
-                float drain=respawnProtected || apexProtectedEvent || (activeEvent&&manager.EventType==WorldEventType.MagicalAurora)?0.12f:SurvivalRules.EventHydrationDelta(activeEvent,manager.EventType==WorldEventType.MeteorShower,manager.EventType==WorldEventType.DustStorm,sheltered,ProtectionRules.PartialFactor(equippedWorldBannerProtection,apexProtected));
+                float drain=respawnProtected || apexProtectedEvent || (activeEvent&&manager.EventType==WorldEventType.MagicalAurora)?0.12f:SurvivalRules.EventHydrationDelta(activeEvent,manager.EventType==WorldEventType.MeteorShower,manager.EventType==WorldEventType.DustStorm,sheltered,ProtectionRules.PartialFactor(wispProtected,apexProtected));
                 // Heat above 80 adds 0.04 of loss per sample for an unsheltered player without a
                 // Wisp, even when no event is active.
-                if(!sheltered && !equippedWorldBannerProtection && temperature>80f)drain-=0.04f;
+                if(!sheltered && !wispProtected && temperature>80f)drain-=0.04f;
                 hydration=Mathf.Clamp(hydration+drain,0,100);
             }else hydration=100f;
             if(manager.AirQualityEnabled){
                 // Swamp and Mistlands hold air below full even without any event.
                 float target=player.GetCurrentBiome()==Heightmap.Biome.Swamp?82f:player.GetCurrentBiome()==Heightmap.Biome.Mistlands?88f:100f;
                 if(respawnProtected || apexProtectedEvent || (activeEvent&&manager.EventType==WorldEventType.MagicalAurora))target=100f;
-                else if(activeEvent&&manager.EventType==WorldEventType.ToxicFog&&!sheltered)target=equippedWorldBannerProtection?72f:apexProtected?50f:5f;
+                else if(activeEvent&&manager.EventType==WorldEventType.ToxicFog&&!sheltered)target=wispProtected?72f:apexProtected?50f:5f;
                 // Dust storms bring unprotected air down to 35, not to the 5 of toxic fog.
-                if(activeEvent&&manager.EventType==WorldEventType.DustStorm&&!sheltered)target=equippedWorldBannerProtection?72f:apexProtected?50f:35f;
+                if(activeEvent&&manager.EventType==WorldEventType.DustStorm&&!sheltered)target=wispProtected?72f:apexProtected?50f:35f;
                 // Shelter restores the target to 100 after every event rule has run.
                 if(sheltered)target=100f;
                 // Air falls 4.5 per sample during an active event (1.5 with a Wisp) and 0.35
                 // otherwise, and always recovers at 2; toxic fog takes about 22 samples to drop
                 // 100 to 5.
-                air=Mathf.MoveTowards(air,target,target<air?activeEvent?equippedWorldBannerProtection?1.5f:4.5f:.35f:2f);
+                air=Mathf.MoveTowards(air,target,target<air?activeEvent?wispProtected?1.5f:4.5f:.35f:2f);
             }else air=100f;
 
             bool shelteredMagicalAurora=activeEvent&&manager.EventType==WorldEventType.MagicalAurora;
@@ -253,11 +253,11 @@ namespace WorldCataclysms.Survival
             if(penalty=="Ninguna" && activeEvent) penalty="Efectos del evento activos; sin condición fisiológica crítica";
             // Meteor exposure on the ocean or aboard a ship is flagged as mitigated, matching the
             // 0.4 ocean factor in ExposureDamage.
-            bool regionShelterDamped=activeEvent&&manager.EventType==WorldEventType.MeteorShower&&!sheltered&&(player.GetCurrentBiome()==Heightmap.Biome.Ocean||player.IsAttachedToShip());
-            string effect=respawnProtected?"Inmunidad total post-muerte":apexProtectedEvent?"Protección completa frente al evento":equippedWorldBannerProtection?"Wisp equipado: mitigación global del 40% frente al cataclismo; no cuenta como refugio":shelteredMagicalAurora?"Armonía de Aurora: +25% velocidad, recursos naturales x2 en su región y calma":Effect(manager,sheltered,regionShelterDamped);
+            bool oceanMitigated=activeEvent&&manager.EventType==WorldEventType.MeteorShower&&!sheltered&&(player.GetCurrentBiome()==Heightmap.Biome.Ocean||player.IsAttachedToShip());
+            string effect=respawnProtected?"Inmunidad total post-muerte":apexProtectedEvent?"Protección completa frente al evento":wispProtected?"Wisp equipado: mitigación global del 40% frente al cataclismo; no cuenta como refugio":shelteredMagicalAurora?"Armonía de Aurora: +25% velocidad, recursos naturales x2 en su región y calma":Effect(manager,sheltered,oceanMitigated);
             // Labels follow the same priority as the penalty and effect texts; MITIGADO covers
             // ocean or ship meteor exposure and the apexProtected flag.
-            string protection=respawnProtected?"RENACIDO (INMUNE)":apexProtectedEvent?"PROTEGIDO (ÁPEX: ANTORCHA EQUIPADA)":shelteredMagicalAurora?"SERENO (AURORA)":sheltered?"PROTEGIDO":equippedWorldBannerProtection?"MITIGADO (WISP)":regionShelterDamped||apexProtected?"MITIGADO":activeEvent?"EXPUESTO":"AMBIENTE";
+            string protection=respawnProtected?"RENACIDO (INMUNE)":apexProtectedEvent?"PROTEGIDO (ÁPEX: ANTORCHA EQUIPADA)":shelteredMagicalAurora?"SERENO (AURORA)":sheltered?"PROTEGIDO":wispProtected?"MITIGADO (WISP)":oceanMitigated||apexProtected?"MITIGADO":activeEvent?"EXPUESTO":"AMBIENTE";
             // The published sample counts the aurora and Apex as sheltered and reports 60 during
             // the aurora, while the stored temperature keeps moving toward its own target; Wet,
             // Cold and Freezing come from the environment only when unsheltered and outside the
@@ -277,7 +277,7 @@ namespace WorldCataclysms.Survival
                 if(!respawnProtected && !shelteredMagicalAurora){
                     // PartialFactor turns the Wisp and Apex flags into the mitigation multiplier
                     // applied to all damage below.
-                    float tuning=ProtectionRules.PartialFactor(equippedWorldBannerProtection,apexProtected);
+                    float tuning=ProtectionRules.PartialFactor(wispProtected,apexProtected);
                     if(activeEvent&&manager.EventType==WorldEventType.DustStorm&&!sheltered){
                         // Dust storms cost stamina only through DustEffortRules, which is told
                         // whether the player is running.
@@ -296,7 +296,7 @@ namespace WorldCataclysms.Survival
                             // Dividing by tuning before the clamp applies the 0.35 to 2.2 band to
                             // the unmitigated amount, and health never goes below 18 percent of
                             // maximum; a loss of 4 at tuning 1 removes 1.12 health.
-                            if(player.GetHealth()>player.GetMaxHealth()*.18f){float main=Mathf.Clamp(loss/tuning*.28f,.35f,2.2f)*tuning;player.SetHealth(Mathf.Max(player.GetMaxHealth()*.18f,player.GetHealth()-main));}
+                            if(player.GetHealth()>player.GetMaxHealth()*.18f){float healthLoss=Mathf.Clamp(loss/tuning*.28f,.35f,2.2f)*tuning;player.SetHealth(Mathf.Max(player.GetMaxHealth()*.18f,player.GetHealth()-healthLoss));}
                         }
                         if(activeEvent){
                             if(manager.EventType==WorldEventType.MeteorShower||manager.EventType==WorldEventType.Thunderstorm||manager.EventType==WorldEventType.ToxicFog){
