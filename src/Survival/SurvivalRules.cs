@@ -82,15 +82,15 @@ namespace WorldCataclysms.Survival
             if(worldDay<=1)return 0f;
             if(worldDay>=maxProgressionDay)return 1f;
             float scale=maxProgressionDay/300f;
-            float ventana=50f*scale;
+            float earlyEnd=50f*scale;
             float softEnd=100f*scale;
             float hardEnd=200f*scale;
             float day=worldDay;
             // Math.Max keeps each divisor at least 1 when a small final day shrinks the bands.
-            if(day<=ventana)return (day-1f)/Math.Max(1f,ventana-1f)*(2f/13f);
+            if(day<=earlyEnd)return (day-1f)/Math.Max(1f,earlyEnd-1f)*(2f/13f);
             if(day<=softEnd)
             {
-                float t=(day-ventana)/Math.Max(1f,softEnd-ventana);
+                float t=(day-earlyEnd)/Math.Max(1f,softEnd-earlyEnd);
                 return 2f/13f+t*(2f/13f);
             }
             if(day<=hardEnd)
@@ -98,8 +98,8 @@ namespace WorldCataclysms.Survival
                 float t=(day-softEnd)/Math.Max(1f,hardEnd-softEnd);
                 return 4f/13f+t*(4f/13f);
             }
-            float valor=(day-hardEnd)/Math.Max(1f,maxProgressionDay-hardEnd);
-            return 8f/13f+valor*(5f/13f);
+            float progress=(day-hardEnd)/Math.Max(1f,maxProgressionDay-hardEnd);
+            return 8f/13f+progress*(5f/13f);
         }
 
         public static float DayDurationSeconds(int worldDay)=>DayDurationSeconds(worldDay,120f,900f,300);
@@ -150,18 +150,18 @@ namespace WorldCataclysms.Survival
             if(worldDay<=1){minStrikes=baseMin;maxStrikes=Math.Min(baseMax,baseMin+1);return;}
             if(worldDay>=maxProgressionDay){maxStrikes=baseMax;minStrikes=Math.Max(baseMin,baseMax-3);return;}
             float scale=maxProgressionDay/300f;
-            float ventana=50f*scale;
+            float earlyEnd=50f*scale;
             float softEnd=100f*scale,hardEnd=200f*scale;
             float day=worldDay;
             float visibleMin,visibleMax;
-            if(day<=ventana)
+            if(day<=earlyEnd)
             {
-                float p=(day-1f)/Math.Max(1f,ventana-1f);
+                float p=(day-1f)/Math.Max(1f,earlyEnd-1f);
                 visibleMin=2f+p;visibleMax=3f+p;
             }
             else if(day<=softEnd)
             {
-                float p=(day-ventana)/Math.Max(1f,softEnd-ventana);visibleMin=3f+p;visibleMax=4f+p;
+                float p=(day-earlyEnd)/Math.Max(1f,softEnd-earlyEnd);visibleMin=3f+p;visibleMax=4f+p;
             }
             else if(day<=hardEnd)
             {
