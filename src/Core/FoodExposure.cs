@@ -155,15 +155,15 @@ namespace WorldCataclysms.Core {
       // Re-reads only when a different player asks or the 0.25 s sample has expired; otherwise the
       // cached values are returned.
       if (cachedPlayer != player || Time.time >= nextFoodSample) {
-        float baseHealth, baseStamina, baseEitr;
-        if (ReadTotals != null) ReadTotals(player, out baseHealth, out baseStamina, out baseEitr);
+        float totalHealth, totalStamina, totalEitr;
+        if (ReadTotals != null) ReadTotals(player, out totalHealth, out totalStamina, out totalEitr);
         else {
           GetTotalFoodValueMethod.Invoke(player, FoodArguments);
-          baseHealth = (float)FoodArguments[0]; baseStamina = (float)FoodArguments[1]; baseEitr = (float)FoodArguments[2];
+          totalHealth = (float)FoodArguments[0]; totalStamina = (float)FoodArguments[1]; totalEitr = (float)FoodArguments[2];
         }
-        cachedHealth = Mathf.Max(0f, baseHealth - player.m_baseHP);
-        cachedStamina = Mathf.Max(0f, baseStamina - player.m_baseStamina);
-        cachedEitr = Mathf.Max(0f, baseEitr);
+        cachedHealth = Mathf.Max(0f, totalHealth - player.m_baseHP);
+        cachedStamina = Mathf.Max(0f, totalStamina - player.m_baseStamina);
+        cachedEitr = Mathf.Max(0f, totalEitr);
         cachedPlayer = player; nextFoodSample = Time.time + 0.25f;
       }
       health = cachedHealth; stamina = cachedStamina; eitr = cachedEitr;
