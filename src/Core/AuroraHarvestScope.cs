@@ -28,7 +28,7 @@ namespace WorldCataclysms.Core
 
         internal static bool InRegion(Component source)
         {
-            if (source == null || !CompleteRules.Active(WorldEventType.MagicalAurora)) return false;
+            if (source == null || !ActiveEventRules.Active(WorldEventType.MagicalAurora)) return false;
             RegionSample sample = Regions.GetValue(source, CreateRegion);
             // Recomputed when the world generator has changed or the half-second window has
             // passed; otherwise the cached answer is reused.

@@ -36,7 +36,7 @@ namespace WorldCataclysms.Core
         {
             // Outside an active Aurora affecting the creature, nothing counts as enraged. An
             // expired or missing local entry is removed before falling back to the ZDO value.
-            if (!CompleteRules.ActiveFor(WorldEventType.MagicalAurora, creature) || creature == null) return false;
+            if (!ActiveEventRules.ActiveFor(WorldEventType.MagicalAurora, creature) || creature == null) return false;
             float time;
             if (Enraged.TryGetValue(creature, out time) && Time.realtimeSinceStartup < time) return true;
             Enraged.Remove(creature);

@@ -17,7 +17,7 @@ namespace WorldCataclysms.Core
         private static void Prefix(Character __instance, ZNetView ___m_nview, HitData hit)
         {
             if (__instance == null || hit == null || ___m_nview == null || !___m_nview.IsValid() || !___m_nview.IsOwner()) return;
-            if (!CreatureEventRules.PreventSurprise(CompleteRules.ActiveFor(WorldEventType.MagicalAurora, __instance), __instance is Player, __instance.IsTamed(), __instance.IsBoss())) return;
+            if (!CreatureEventRules.PreventSurprise(ActiveEventRules.ActiveFor(WorldEventType.MagicalAurora, __instance), __instance is Player, __instance.IsTamed(), __instance.IsBoss())) return;
 
             hit.m_backstabBonus = 1f;
             if (hit.GetAttacker() is Player) AuroraRetaliation.Mark(__instance);

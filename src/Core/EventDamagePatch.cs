@@ -30,7 +30,7 @@ namespace WorldCataclysms.Core
             var source = hit.GetAttacker();
             // This branch always returns, so ApplyCreatureCombatScaling never runs on characters
             // affected by the Aurora.
-            if (CompleteRules.ActiveFor(WorldEventType.MagicalAurora, __instance))
+            if (ActiveEventRules.ActiveFor(WorldEventType.MagicalAurora, __instance))
             {
                 // Player hits on creatures get the outgoing multiplier and mark the target. A
                 // player hit by an enraged creature takes exactly double, in place of the normal
@@ -67,7 +67,7 @@ namespace WorldCataclysms.Core
         private static void Postfix(ref int __result)
         {
             // Checks the local player rather than the instance being asked.
-            if (CompleteRules.ActiveFor(WorldEventType.MagicalAurora, Player.m_localPlayer)) __result = Mathf.Max(__result, 5);
+            if (ActiveEventRules.ActiveFor(WorldEventType.MagicalAurora, Player.m_localPlayer)) __result = Mathf.Max(__result, 5);
         }
     }
 

@@ -128,7 +128,7 @@ namespace WorldCataclysms.Core
         private static void Postfix(Player __instance, ref float __result)
         {
             if (__instance != Player.m_localPlayer) return;
-            if (CompleteRules.Active(WorldEventType.MagicalAurora) && __result > 0f)
+            if (ActiveEventRules.Active(WorldEventType.MagicalAurora) && __result > 0f)
             {
                 __result *= 1.25f;
                 return;

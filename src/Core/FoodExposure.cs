@@ -270,7 +270,7 @@ namespace WorldCataclysms.Core {
       if (__instance != Player.m_localPlayer) return;
       // While MagicalAurora applies to the local player and maximum eitr is above 0, the food-eitr
       // trim is skipped entirely.
-      if (CompleteRules.ActiveFor(WorldCataclysms.Events.WorldEventType.MagicalAurora, Player.m_localPlayer) && __result > 0f) return;
+      if (ActiveEventRules.ActiveFor(WorldCataclysms.Events.WorldEventType.MagicalAurora, Player.m_localPlayer) && __result > 0f) return;
       float loss = FoodExposure.EitrLoss(); if (loss <= 0f) return;
       float e; float h; float s; FoodExposure.Food(__instance, out h, out s, out e);
       __result = Mathf.Max(__result - e, __result - e * loss);
@@ -373,7 +373,7 @@ namespace WorldCataclysms.Core {
       float movement = SurvivalManager.MovementMultiplier;
       // MagicalAurora replaces the survival movement multiplier with a fixed 1.25 instead of
       // combining the two.
-      if (CompleteRules.ActiveFor(WorldCataclysms.Events.WorldEventType.MagicalAurora, player)) movement = 1.25f;
+      if (ActiveEventRules.ActiveFor(WorldCataclysms.Events.WorldEventType.MagicalAurora, player)) movement = 1.25f;
       return movement;
     }
   }

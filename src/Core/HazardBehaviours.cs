@@ -74,7 +74,7 @@ namespace WorldCataclysms.Core
         }
         public static void Tick()
         {
-            if (!CompleteRules.Active(WorldEventType.Tsunami)) { Clear(); return; }
+            if (!ActiveEventRules.Active(WorldEventType.Tsunami)) { Clear(); return; }
             float now = Time.realtimeSinceStartup;
             for (int i = Waves.Count - 1; i >= 0; i--)
             {

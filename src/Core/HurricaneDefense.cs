@@ -47,7 +47,7 @@ namespace WorldCataclysms.Core
         {
             if (__instance == null
                 || __instance != Player.m_localPlayer
-                || !CompleteRules.Active(Events.WorldEventType.Hurricane)
+                || !ActiveEventRules.Active(Events.WorldEventType.Hurricane)
                 || EnvMan.instance == null)
             {
                 return;

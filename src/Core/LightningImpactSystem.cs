@@ -36,7 +36,7 @@ namespace WorldCataclysms.Core {
     }
 
     internal static void Tick() {
-      if (!CompleteRules.Active(WorldCataclysms.Events.WorldEventType.Thunderstorm)) { Clear(); return; }
+      if (!ActiveEventRules.Active(WorldCataclysms.Events.WorldEventType.Thunderstorm)) { Clear(); return; }
       // Walks backwards so RemoveAt does not shift strikes that have not been visited yet.
       for (int index = Pending.Count - 1; index >= 0; index--) {
         Strike strike = Pending[index];

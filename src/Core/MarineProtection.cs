@@ -24,7 +24,7 @@ namespace WorldCataclysms.Core {
       if (now < nextRefresh) return;
       // count is reset before the Tsunami check, so outside a Tsunami no player is protected.
       nextRefresh = now + 0.5f; count = 0;
-      if (!CompleteRules.Active(WorldEventType.Tsunami) || ZNet.instance == null) return;
+      if (!ActiveEventRules.Active(WorldEventType.Tsunami) || ZNet.instance == null) return;
       // Network time in milliseconds, the same clock used for the published expiry, so every peer
       // compares against one shared value.
       long timeMilliseconds = (long)(ZNet.instance.GetTimeSeconds() * 1000d);

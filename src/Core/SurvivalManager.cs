@@ -12,7 +12,7 @@ using WorldCataclysms.Survival;
 
 namespace WorldCataclysms.Core
 {
-    internal static class CompleteRules
+    internal static class ActiveEventRules
     {
         public static bool Active(WorldEventType type)
         {
@@ -49,7 +49,7 @@ namespace WorldCataclysms.Core
 
         public static bool IsEnraged(Character creature)
         {
-            if (!CompleteRules.Active(WorldEventType.MagicalAurora) || creature == null)
+            if (!ActiveEventRules.Active(WorldEventType.MagicalAurora) || creature == null)
             {
                 return false;
             }
@@ -94,7 +94,7 @@ namespace WorldCataclysms.Core
             }
 
             Character attacker = hit.GetAttacker();
-            if (CompleteRules.Active(WorldEventType.MagicalAurora))
+            if (ActiveEventRules.Active(WorldEventType.MagicalAurora))
             {
                 Player painter = attacker as Player;
                 if (painter != null && !(__instance is Player))
@@ -149,7 +149,7 @@ namespace WorldCataclysms.Core
     {
         private static void Postfix(ref int __result)
         {
-            if (CompleteRules.Active(WorldEventType.MagicalAurora))
+            if (ActiveEventRules.Active(WorldEventType.MagicalAurora))
             {
                 __result = Mathf.Max(__result, 10);
             }
@@ -167,7 +167,7 @@ namespace WorldCataclysms.Core
                 return;
             }
             float mult = SurvivalManager.MovementMultiplier;
-            if (CompleteRules.Active(WorldEventType.MagicalAurora))
+            if (ActiveEventRules.Active(WorldEventType.MagicalAurora))
             {
                 mult = Mathf.Max(1.25f, mult * 1.25f);
             }
@@ -186,7 +186,7 @@ namespace WorldCataclysms.Core
                 return;
             }
             float mult = SurvivalManager.MovementMultiplier;
-            if (CompleteRules.Active(WorldEventType.MagicalAurora))
+            if (ActiveEventRules.Active(WorldEventType.MagicalAurora))
             {
                 mult = Mathf.Max(1.25f, mult * 1.25f);
             }
@@ -212,7 +212,7 @@ namespace WorldCataclysms.Core
                 return;
             }
 
-            if (!CompleteRules.Active(WorldEventType.MagicalAurora))
+            if (!ActiveEventRules.Active(WorldEventType.MagicalAurora))
             {
                 return;
             }
@@ -242,7 +242,7 @@ namespace WorldCataclysms.Core
                 return;
             }
 
-            if (!CompleteRules.Active(WorldEventType.MagicalAurora))
+            if (!ActiveEventRules.Active(WorldEventType.MagicalAurora))
             {
                 return;
             }

@@ -249,7 +249,7 @@ namespace WorldCataclysms.Core
                 AddRow("◆ " + foodStatus, null);
             }
 
-            if (CompleteRules.Active(Events.WorldEventType.Hurricane)
+            if (ActiveEventRules.Active(Events.WorldEventType.Hurricane)
                 && Core.HurricaneDefense.ShieldReduction(Player.m_localPlayer) > 0.05f)
             {
                 AddRow("▣ Escudo contra el viento", CataclysmStatusIcons.GetPenaltySprite(null, true));

@@ -8,7 +8,7 @@ using WorldCataclysms.Events;
 
 namespace WorldCataclysms.Core
 {
-    internal static class CompleteRules
+    internal static class ActiveEventRules
     {
         public static bool Active(WorldEventType type) { return WorldEventManager.Instance != null && WorldEventManager.Instance.Phase == EventPhase.Active && WorldEventManager.Instance.EventType == type; }
         public static bool ActiveFor(WorldEventType type, Character subject) { return Active(type) && RegionalEventRules.Affects(type, subject); }
